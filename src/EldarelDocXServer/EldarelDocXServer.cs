@@ -1,0 +1,74 @@
+using System;
+using System.Windows.Forms;
+using System.Web;
+using System.Net.Sockets;
+using NetCoreServer;
+using System.Net.NetworkInformation;
+using EldarelSocket;
+
+namespace SelreTo
+{
+    public partial class EldarelDocXServer : Form
+    {
+        static object CreateWordObject(ControlObject co)
+        {
+            dynamic oMissingOut = null;
+            object oMissing = System.Reflection.Missing.Value;
+            try
+            {
+                //当oMissingOut==null时，启动word进行引擎服务初始化
+                if (oMissingOut == null)
+                {
+                    m_CreateTimeLogTxt("开始启动word进程", true);
+                    //启动word进程.
+                    oMissingOut = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
+                    //获取当前word的实例化环境信息并输出到LOG
+                    string word_Version = oMissingOut.Version;
+                    string user_Name = oMissingOut.UserName;
+                    try
+                    {
+                        //预设非阅读视图
+                        oMissingOut.Options.AllowReadingMode = false;
+                    } catch { m_CreateTimeLogTxt("设置非阅读视图", true); }
+                    m_CreateTimeLogTxt("启动的word版本为:" + word_Version + "!!=" + oMissingOut.Caption + "__当前用户名为：" + user_Name);
+                }
+            }
+            catch
+            {
+                MessageBox.Show(ForegroundWindow.Instance, "检测到当前机器Office环境已损坏！操作无法继续！请卸载后安装正版Office！");
+            }
+            return oMissingOut;
+        }
+        //预启动
+        static object CreateWordObject()
+        {
+            dynamic oMissingOut = null;
+            object oMissing = System.Reflection.Missing.Value;
+            try
+            {
+                //当oMissingOut==null时，启动word进行引擎服务初始化
+                if (oMissingOut == null)
+                {
+                    m_CreateTimeLogTxt("开始预启动word进程", true);
+                    //启动word进程.
+                    oMissingOut = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
+                    //获取当前word的实例化环境信息
+                    string word_Version = oMissingOut.Version;
+                    string user_Name = oMissingOut.UserName;
+                    try
+                    {
+                        //预设非阅读视图
+                        oMissingOut.Options.AllowReadingMode = false;
+                    }
+                    catch { m_CreateTimeLogTxt("设置非阅读视图", true); }
+                    m_CreateTimeLogTxt("结束预启动word进程", true);
+                }
+            }
+            catch (Exception EX)
+            {
+                m_CreateDebugLogTxt("检测到当前机器Office环境已损坏！操作无法继续！请卸载后安装正版Office！=" + EX.Message + EX.Source + EX.StackTrace, true);
+            }
+            return oMissingOut;
+        }
+    }
+}

@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Web;
+using System.Windows.Forms;
+using SelreTo.Service;
+using NetCoreServer;
+using SimpleUpdater;
+using Encoder = SelreTo.Service.Encoder;
+
+namespace SelreTo
+{
+    public partial class EldarelDocXServer : Form
+    {
+        private static void ConvertAndUpdate(string filepath,bool uplaodpic,ControlObject co)
+        {
+            try
+            {
+                dynamic winword;
+                IList<string> picpath = null;
+                FileStream fs = File.Open(filepath,FileMode.Open);
+                if (fs.CanWrite){
+                    fs.Close();
+                    fs = null;
+                    FileInfo sfile = new FileInfo(filepath);
+                    var htmlpath = "";
+                    if (File.Exists(filepath))
+                        htmlpath = co.temp_dir + "\\EditorFile.htm";
+                    if (File.Exists(htmlpath))
+                        File.Delete(htmlpath);
+                    winword = CreateWordObject(co);
+                    if (winword != null) {
+                        var doc = OpenWordDocument(filepath,winword);
+                        doc = winword.ActiveDocument;
+                        var version = winword.Version;
+                        if (version != "11.0")
+                        {
+                            winword.ActiveWindow.View.Type = 3;
+                        }
+                        try
+                        {
+                            doc.SaveAs2(htmlpath,10,false,"",true,"",false,false,false,false,false);
+                            winword.NormalTemplate.Saved=true;
+                        }
+                        catch (Exception)
+                        {
+                            doc.SaveAs(htmlpath,10,false,"",true,"",false,false,false,false,false);
+                            winword.NormalTemplate.Saved=true;
+                            m_CreateDebugLogTxt("SaveAs2执行报错，执行saveas",true);
+                        }
+                        finally {
+                            if (doc != null)
+                            {
+                                doc.Close();
+                                doc = null;
+                            }
+
+                            if (winword != null) {
+                                winword.Quit();
+                                winword = null;
+                            }
+
+                            GC.Collect();
+                            GC.WaitForPendingFinalizers();
+                        }
+
+                        FileInfo fi = new FileInfo(htmlpath);
+                        long size = fi.Length;
+                        FileStream fso = new FileStream(htmlpath,FileMode.Open);
+                        byte[] contents = new byte[size];
+                        fso.Read(contents,0,(int) size);
+                        String result = Encoding.Default.GetString(contents,0,(int) size);
+                        co.HTML = System.Web.HttpUtility.UrlDecode(result.Replace("+","%2B"));
+                        fso.Close();
+                        fso.Dispose();
+                        if (uplaodpic) {
+                            picpath = GetPicPath(result);
+                            if (co._files == null)
+                                co._files = new FileCollection();
+                            co._files.IMGCount = picpath.Count;
+                            co.imgCount = picpath.Count;
+                            var localImgdir = string.Empty;
+                            if (co.imgCount == 0){
+                                string dt = JsonHepler.StrinToJson(base64Encode(co.HTML),"HTML");
+                                byte[] a = System.Text.Encoding.Default.GetBytes(co.Callback+"("+dt+")");
+                                dt = System.Text.Encoding.Default.GetString(a,0,a.Length);
+                                if (co.sslsession != null)
+                                    co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
+                                else if (co.httpsession != null)
+                                    co.httpsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
+                            }
+                            else{
+                                co.EditorReadUrl = co.base_host+"/"+co.editoroperation["EditorDbPath"]+"/"+co.editoroperation["EditorDocForm"]+"?open";
+                                co.EditorUploadUrl = co.base_host+"/"+co.editoroperation["EditorDbPath"]+"/"+co.editoroperation["EditorDocForm"]+"?OpenForm&Seq=1";
+                                co.EditorReadUpdUrl = co.base_host+"/"+co.editoroperation["EditorDbPath"]+"/0/"+co.UpinfoDocId+"?OpenDocument";
+                                co.uploadNo = 0;
+                                co._files.Clear();
+                                foreach (var a1 in picpath){
+                                    filepath = a1.Replace("/","\\");
+                                    localImgdir = co.temp_dir+"\\"+filepath;
+                                    FileInfo fff = new FileInfo(localImgdir);
+                                    EldarelFileInfo file = new EldarelFileInfo();
+                                    file.LocalFilePath = fff.FullName;
+                                    file.Unid = a1.Split('/')[1];
+                                    file.FileName = a1.Split('/')[1];
+                                    file.ReadUrl = co.EditorReadUrl;
+                                    file.UploadUrl = co.EditorUploadUrl;
+                                    file.Size = (int) fff.Length;
+                                    file.Type = Path.GetExtension(localImgdir);
+                                    file.MainDocUnid = co.editoroperation["EditorMainDocUNID"];
+                                    file.base_host = co.base_host;
+                                    file.DbPath = co.editoroperation["EditorDbPath"];
+                                    file.resourcepath = co.editoroperation["resourcepath"];
+                                    file.FromDB = co.editoroperation["EditorFromDB"];
+                                    file.CatNum = -6;
+                                    file.CreateTime = System.DateTime.Now;
+                                    file.UpdateTime = System.DateTime.Now;
+                                    file.DownloadTime = System.DateTime.Now;
+                                    file.EditModel = 0;
+                                    file.LockUser = "0";
+                                    file.CreateInfo = co.editoroperation["EditorUserName"]+" "+System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                                    file.UpdateInfo = "";
+                                    file.Ext = "";
+                                    file.OpenStat = EldarelFileInfo.mc_FILEOPENSTATE_NEW;
+                                    file.resource = a1;
+                                    file.AllowOnlineEdit = true;
+                                    file.NeedUpdate = true;
+                                    CreateReadEditorDocUnidUrl(ref file,co);
+                                    co._files.Add(file);
+                                }
+                                doFileUpload(co,false);
+                            }
+                        }
+                        else{
+                            string dt = JsonHepler.StrinToJson(base64Encode(co.HTML),"HTML");
+                            byte[] a = System.Text.Encoding.Default.GetBytes(co.Callback+"("+co.HTML+")");
+                            dt = System.Text.Encoding.Default.GetString(a,0,a.Length);
+                            if (co.sslsession != null)
+                                co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
+                            else if (co.httpsession != null)
+                                co.httpsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
+                        }
+                    }
+                    else{
+                        fs.Close();
+                        fs = null;
+                    }
+                }
+            }
+            catch (Exception e){
+                m_CreateDebugLogTxt(e.Message,true);
+            }
+        }
+    }
+}

@@ -35,6 +35,8 @@ namespace SelreTo
 
         public string Querystring { get; set; }
 
+        public string TemplateUrl { get; set; }  // RTF模板地址
+
         public string Callback { get; set; }
         public string Cookie { get; set; }
 

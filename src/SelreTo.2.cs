@@ -10,13 +10,11 @@ using System.Diagnostics;
 using System.Xml.Serialization;
 using System.IO;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.parser;
 using iTextSharp.text;
 using Microsoft.Win32;  //for reading/writing to the registry
 using Renci.SshNet;
 using System.Web;
 using Newtonsoft.Json;
-using SimpleUpdater;
 using System.Diagnostics.Eventing.Reader;
 using System.Diagnostics.Contracts;
 using System.Linq.Expressions;
@@ -28,7 +26,7 @@ using System.Media;
 
 namespace SelreTo
 {
-    public partial class SelreRioServer 
+    public partial class IndiDocXServer 
     {
         /// <summary>
         /// 校验文档
@@ -58,7 +56,7 @@ namespace SelreTo
                 if (!FileState.CheckFileCanOpen(fp))
                 {
                     System.Windows.Forms.MessageBox.Show(ForegroundWindow.Instance, "当前操作文档已经打开，请您关闭当前文档后再试！");
-                    string sr = Utilities.JsonHepler.StrinToJson("当前操作文档已经打开，请您关闭当前文档后再试！", "ServerMessage");
+                    string sr = JsonHepler.StrinToJson("当前操作文档已经打开，请您关闭当前文档后再试！", "ServerMessage");
                     string txt = "slCtl.Content.Control._OpenFileCompleted(" + sr + ")";
 
                     if (co.Callback.Contains("slCtl.Content.Files.AllFilePost"))
@@ -271,7 +269,7 @@ namespace SelreTo
                             if (fv.Value.IndexOf("http://") != -1 || fv.Value.IndexOf("https://") != -1)
                                 url2 = fv.Value;
                             else
-                                url2 =base_host + fv.Value;
+                                url2 =co.base_host + fv.Value;
                             var filename = System.IO.Path.GetFileName(url2);
                             var savepath2 = co.temp_dir + "\\" + filename;
                             fv.Value = savepath2;
@@ -510,7 +508,7 @@ namespace SelreTo
                 if (fi1 != null)
                 {
                     fpath = co.temp_dir + "\\" + fi1.FileName;
-                    fileurl = string.IsNullOrEmpty(fi1.FileServerUrl) ? base_host + "/" + co.DbPath + "/0/" + fi1.DocUnid + "/$file/" + fi1.Unid + fi1.Type : fi1.FileServerUrl;
+                    fileurl = string.IsNullOrEmpty(fi1.FileServerUrl) ? co.base_host + "/" + co.DbPath + "/0/" + fi1.DocUnid + "/$file/" + fi1.Unid + fi1.Type : fi1.FileServerUrl;
                 }
                 else
                 {
@@ -525,12 +523,12 @@ namespace SelreTo
                     fpath = co.temp_dir + "\\" + fname;
                     fileurl = fname1;
                 }
-                if (fileurl.IndexOf("http://") == -1 && fileurl.IndexOf("https://") == -1) fileurl = base_host + fileurl;
+                if (fileurl.IndexOf("http://") == -1 && fileurl.IndexOf("https://") == -1) fileurl = co.base_host + fileurl;
                 if (fi2 != null)
                 {
                     fpath1 = co.temp_dir + "\\" + fi2.FileName;
 
-                    fileurl1 = string.IsNullOrEmpty(fi2.FileServerUrl) ? base_host + "/" + co.DbPath + "/0/" + fi2.DocUnid + "/$file/" + fi2.Unid + fi2.Type : fi2.FileServerUrl; ;
+                    fileurl1 = string.IsNullOrEmpty(fi2.FileServerUrl) ? co.base_host + "/" + co.DbPath + "/0/" + fi2.DocUnid + "/$file/" + fi2.Unid + fi2.Type : fi2.FileServerUrl; ;
                 }
                 else
                 {
@@ -545,7 +543,7 @@ namespace SelreTo
                     fpath1 = co.temp_dir + "\\" + fname;
                     fileurl1 = fname2;
                 }
-                if (fileurl1.IndexOf("http://") == -1 && fileurl1.IndexOf("https://") == -1) fileurl1 = base_host + fileurl1;
+                if (fileurl1.IndexOf("http://") == -1 && fileurl1.IndexOf("https://") == -1) fileurl1 = co.base_host + fileurl1;
                 if (!System.IO.File.Exists(fpath) || !System.IO.File.Exists(fpath1))
                 {
                     System.IO.Stream output = new System.IO.FileStream(fpath, System.IO.FileMode.Create);

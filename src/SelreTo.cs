@@ -1,17 +1,12 @@
-using Imap;
-using ICCEmbedded.SharpZipLib.Zip;
-using ICCEmbedded.SharpZipLib.Zip.Compression.Streams;
-using Indidocx.Properties;
+using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.parser;
-using ISymbolService;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NetCoreServer;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using SimpleUpdater;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -23,7 +18,6 @@ using System.Runtime.Serialization.Formatters;
 using System.Security.Authentication;
 using System.Text;
 using System.Windows.Forms;
-using TWAIN_32;
 
 
 namespace SelreTo

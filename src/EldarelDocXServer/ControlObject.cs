@@ -1,5 +1,4 @@
 using System;
-using SimpleUpdater;
 using System.Collections.Generic;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
@@ -11,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Specialized;
-using EldarelDocXServer;
 using NetCoreServer;
 namespace SelreTo
 {
@@ -103,7 +101,7 @@ namespace SelreTo
         public string localUserName { get; set; }
         public string wordpsw { get; set; }
         public string template_url { get; set; }
-        public EldarelFileInfo MyFileInfo { get; set; }
+        public IndiFileInfo MyFileInfo { get; set; }
         public bool IsHasMark { get; set; }
         public string FilesStatus { get; set; }
         public bool startjob { get; set; }

@@ -4,11 +4,10 @@ using System.Web;
 using System.Net.Sockets;
 using NetCoreServer;
 using System.Net.NetworkInformation;
-using EldarelSocket;
 
 namespace SelreTo
 {
-    public partial class EldarelDocXServer : Form
+    public partial class IndiDocXServer : Form
     {
         static object CreateWordObject(ControlObject co)
         {

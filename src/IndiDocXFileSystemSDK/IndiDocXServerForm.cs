@@ -21,7 +21,7 @@ namespace SelreTo
 {
     public partial class IndiDocXServer : Form
     {
-        public static object ShowDriveType(string filepath)
+        public static int ShowDriveType(string filepath)
         {
             dynamic fso = Activator.CreateInstance(Type.GetTypeFromProgID("Scripting.FileSystemObject"));
             if (filepath.Substring(0, 1) == @"\")

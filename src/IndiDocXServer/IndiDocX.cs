@@ -3,8 +3,6 @@ using System.Net.Security;
 using NetCoreServer;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.text.xml;
-using iTextSharp.text.pdf.parser;
 using System.Drawing.Printing;
 using Renci.SshNet;
 using Newtonsoft.Json;
@@ -31,13 +29,13 @@ namespace SelreTo
                 oDoc = OpenWordDocument(path1, oWord);
                 oDoc = oWord.ActiveDocument;
                 if (oDoc.ProtectionType != -1)
-                    UnprotectWord(oWord, wordpsw);
+                    UnprotectWord(oWord, co.wordpsw);
 
                 //Open the revised DOCX on which track changes will be referred
                 oDoc2 = OpenWordDocument(path2, oWord);
                 oDoc2 = oWord.ActiveDocument;
                 if (oDoc2.ProtectionType != -1)
-                    UnprotectWord(oWord, wordpsw);
+                    UnprotectWord(oWord, co.wordpsw);
             }
 
             //Compare the two documents

@@ -2,7 +2,7 @@ using System;
 
 namespace SelreTo
 {
-    public class HttpDownloadFile
+    public partial class HttpDownloadFile
     {
         private static void UnprotectWord(object word, string psw)
         {

@@ -8,14 +8,10 @@ using System.Web;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
 
-using IWshRuntimeLibrary;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.security;
-using Word = Microsoft.Office.Interop.Word;
-using Excel = Microsoft.Office.Interop.Excel;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.AccessControl;
 

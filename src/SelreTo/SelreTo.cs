@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using SimpleUpdater;
 using NetCoreServer;
 using System;
 using System.Collections.Generic;
@@ -25,7 +24,7 @@ using Microsoft.CSharp.RuntimeBinder;
 
 namespace SelreTo
 {
-    public partial class EldarelDocXServer : Form
+    public partial class IndiDocXServer : Form
     {
         //excel 修改保护状态
         public static void ChangeExcelProtectStatu(string filepath, string DownloadPermission,ControlObject co)
@@ -78,7 +77,7 @@ namespace SelreTo
         {
             try
             {
-                EldarelFileInfo mFile = co._files.getFileByUnid(co.fileoperation["fileunid"]);
+                IndiFileInfo mFile = co._files.getFileByUnid(co.fileoperation["fileunid"]);
                 if (!string.IsNullOrEmpty(co.fileoperation["downloadtype"]))
                     co.DownloadType = co.fileoperation["downloadtype"];
                 string url = !string.IsNullOrEmpty(mFile.FileServerUrl) ? mFile.FileServerUrl : co.base_host + "/" + co.DbPath + "/0/" + mFile.DocUnid + "/$file/" + mFile.Unid + mFile.Type;
@@ -88,7 +87,7 @@ namespace SelreTo
                 sfd.FileName = mFile.FileName;
                 sfd.Filter = "下载文件(*" + mFile.Type + ")|*" + mFile.Type;
 
-                if (sfd.ShowDialog(EldarelDocXServer.ForegroundWindow.Instance) == DialogResult.OK)
+                if (sfd.ShowDialog(IndiDocXServer.ForegroundWindow.Instance) == DialogResult.OK)
                 {
                     if (!string.IsNullOrEmpty(mFile.LocalFilePath))
                     {
@@ -206,17 +205,17 @@ namespace SelreTo
                     FileInfoXML = FileInfoXML.Replace("<FileServerUrl>", "<FileServerUrl><![CDATA[");
                     FileInfoXML = FileInfoXML.Replace("</FileServerUrl>", "]]></FileServerUrl>");
 
-                    EldarelFileInfo mFileInfo = new EldarelFileInfo();
+                    IndiFileInfo mFileInfo = new IndiFileInfo();
                     mFileInfo.MainDocUnid = FileInfoXML.Substring(46, SWP_FRAMECHANGED);
-                    mFileInfo.Unid = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_UNID);
-                    mFileInfo.OldUnid = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_OLDUNID);
-                    mFileInfo.FileName = System.Web.HttpUtility.HtmlDecode(parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_NAME));
-                    mFileInfo.Size = Int32.Parse(parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_SIZE));
-                    string ct = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_CREATE).Replace("：", ":");
+                    mFileInfo.Unid = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_UNID);
+                    mFileInfo.OldUnid = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_OLDUNID);
+                    mFileInfo.FileName = System.Web.HttpUtility.HtmlDecode(parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_NAME));
+                    mFileInfo.Size = Int32.Parse(parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_SIZE));
+                    string ct = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_CREATE).Replace("：", ":");
                     if (!string.IsNullOrEmpty(ct))
                         mFileInfo.CreateTime = Convert.ToDateTime(ct);
                     //增加fileserverurl字段属性
-                    string fileserverurl = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEACTION_FILESERVERURL);
+                    string fileserverurl = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEACTION_FILESERVERURL);
                     mFileInfo.FileServerUrl = !string.IsNullOrEmpty(fileserverurl) ? fileserverurl : (co.base_host + fileserverurl);
                     if (!mFileInfo.FileServerUrl.Contains("http"))
                     {
@@ -226,69 +225,69 @@ namespace SelreTo
                     {
                         mFileInfo.FileServerUrl = "";
                     }
-                    mFileInfo.FileType = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEACTION_FILETYPE);
-                    mFileInfo.CusAttributes = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_CUSATTRI);
-                    string ed = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_UPDATE).Replace("：", ":");
+                    mFileInfo.FileType = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEACTION_FILETYPE);
+                    mFileInfo.CusAttributes = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_CUSATTRI);
+                    string ed = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_UPDATE).Replace("：", ":");
                     if (!string.IsNullOrEmpty(ed))
                         mFileInfo.UpdateTime = DateTime.Parse(Convert.ToDateTime(ed).ToString("yyyy-M-dd HH:mm:ss"));
 
                     //增加文件创建和修改时间(为了文件下载之后 更改文件属性)
-                    string ft = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_LOCALCREATE).Replace("：", ":");
+                    string ft = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_LOCALCREATE).Replace("：", ":");
                     if (!string.IsNullOrEmpty(ft))
                         mFileInfo.FileCreateTime = Convert.ToDateTime(ft).ToString("yyyy-M-dd HH:mm:ss");
                     else
                         mFileInfo.FileCreateTime = "";
-                    string fe = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_LOCALUPDATE).Replace("：", ":");
+                    string fe = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_LOCALUPDATE).Replace("：", ":");
                     if (!string.IsNullOrEmpty(fe))
                         mFileInfo.FileUpdateTime = Convert.ToDateTime(fe).ToString("yyyy-M-dd HH:mm:ss");
                     else
                         mFileInfo.FileUpdateTime = "";
 
-                    string em = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_EDITMODEL);
+                    string em = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_EDITMODEL);
                     if (!string.IsNullOrEmpty(em))
                         mFileInfo.EditModel = int.Parse(em);
                     else
                         mFileInfo.EditModel = 0;
-                    string uid = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_LOCKUSER);
+                    string uid = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_LOCKUSER);
                     if (!string.IsNullOrEmpty(uid))
                         mFileInfo.LockUser = uid;
                     else
                         mFileInfo.LockUser = "0";
-                    string ci = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_CREATEINFO);
+                    string ci = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_CREATEINFO);
                     if (!string.IsNullOrEmpty(ci))
                         mFileInfo.CreateInfo = ci;
                     else
                         mFileInfo.CreateInfo = "迁移文件";
-                    string ui = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_UPDATEINFO);
+                    string ui = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_UPDATEINFO);
                     if (!string.IsNullOrEmpty(ui))
                         mFileInfo.UpdateInfo = ui;
                     else
                         mFileInfo.UpdateInfo = "迁移文件";
-                    string cn = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_CATNUM);
+                    string cn = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_CATNUM);
                     if (!string.IsNullOrEmpty(cn))
                         mFileInfo.CatNum = int.Parse(cn);
                     else
                         mFileInfo.CatNum = 0;
-                    string gz = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_ISGAIZHANG);
+                    string gz = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_ISGAIZHANG);
                     if (!string.IsNullOrEmpty(gz))
                         mFileInfo.IsGaizhang = Convert.ToBoolean(gz);
                     else
                         mFileInfo.IsGaizhang = false;
 
-                    string tinfo = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_TAODAINFO);
+                    string tinfo = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_TAODAINFO);
                     if (!string.IsNullOrEmpty(tinfo))
                         mFileInfo.TaodaInfo = tinfo;
                     else
                         mFileInfo.TaodaInfo = "";
 
-                    string ext = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_EXT);
+                    string ext = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_EXT);
                     if (!string.IsNullOrEmpty(ext))
                         mFileInfo.Ext = ext;
                     else
                         mFileInfo.Ext = "";
 
                     mFileInfo.Type = Path.GetExtension(mFileInfo.FileName);
-                    mFileInfo.DocUnid = parseValueXml(FileInfoXML, EldarelFileInfo.gc_STRFILEINFOTAG_DOCID);
+                    mFileInfo.DocUnid = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_DOCID);
                     mFileInfo.Completed = 1;
                     mFileInfo.doAdd = false;
 
@@ -312,7 +311,7 @@ namespace SelreTo
                     try
                     {
                         bool doAdd = true;
-                        foreach (EldarelFileInfo item2 in co._files)
+                        foreach (IndiFileInfo item2 in co._files)
                         {
                             if (item2.Unid.Equals(mFileInfo.Unid))
                             {

@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using System.Data.SqlClient;
 
 
-using SimpleUpdater;
 
 using System.Net.Sockets;
 

@@ -4,14 +4,11 @@ using System.IO;
 using System.Text;
 using System.Web;
 using System.Windows.Forms;
-using SelreTo.Service;
 using NetCoreServer;
-using SimpleUpdater;
-using Encoder = SelreTo.Service.Encoder;
 
 namespace SelreTo
 {
-    public partial class EldarelDocXServer : Form
+    public partial class IndiDocXServer : Form
     {
         private static void ConvertAndUpdate(string filepath,bool uplaodpic,ControlObject co)
         {
@@ -100,7 +97,7 @@ namespace SelreTo
                                     filepath = a1.Replace("/","\\");
                                     localImgdir = co.temp_dir+"\\"+filepath;
                                     FileInfo fff = new FileInfo(localImgdir);
-                                    EldarelFileInfo file = new EldarelFileInfo();
+                                    IndiFileInfo file = new IndiFileInfo();
                                     file.LocalFilePath = fff.FullName;
                                     file.Unid = a1.Split('/')[1];
                                     file.FileName = a1.Split('/')[1];
@@ -122,7 +119,7 @@ namespace SelreTo
                                     file.CreateInfo = co.editoroperation["EditorUserName"]+" "+System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                                     file.UpdateInfo = "";
                                     file.Ext = "";
-                                    file.OpenStat = EldarelFileInfo.mc_FILEOPENSTATE_NEW;
+                                    file.OpenStat = IndiFileInfo.mc_FILEOPENSTATE_NEW;
                                     file.resource = a1;
                                     file.AllowOnlineEdit = true;
                                     file.NeedUpdate = true;

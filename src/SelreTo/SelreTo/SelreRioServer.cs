@@ -1,5 +1,3 @@
-using DotNetHttpServerApp;
-using SelreTo.lib;
 using Newtonsoft.Json;
 using NetCoreServer;
 using System;
@@ -17,7 +15,7 @@ using System.Windows.Forms;
 
 namespace SelreTo
 {
-    public partial class SelreRioServer : System.Windows.Forms.Form
+    public partial class IndiDocXServer : System.Windows.Forms.Form
     {
         public static void ChooseFile(ControlObject co)
         {

@@ -5,8 +5,8 @@ using System.Net;
 using System.Windows.Forms;
 using System.IO.Compression;
 using System.Threading;
-using IndiDocXClient;
 using System.Runtime.InteropServices;
+using static SelreTo.IndiDocXServer;
 
 namespace SelreTo
 {
@@ -205,7 +205,7 @@ namespace SelreTo
             IntPtr mWindowHandle = GetForegroundWindow();
 
             //Represents an unmanaged object of type ... you guessed it!
-            return new WindowWrapper(mWindowHandle);
+            return new IndiFileInfo.WindowWrapper(mWindowHandle);
 
         }
         /// <summary>

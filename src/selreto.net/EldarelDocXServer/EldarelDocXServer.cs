@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows.Forms;
 using System.Diagnostics;
 using Newtonsoft.Json;
-using SelreTo.methodclass;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
@@ -12,7 +11,7 @@ using System.Web;
 
 namespace SelreTo
 {
-    public partial class EldarelDocXServer : Form
+    public partial class IndiDocXServer : Form
     {
         public static string getDocLables(string filepath, ControlObject co)
         {
@@ -266,14 +265,14 @@ namespace SelreTo
         /// </summary>
         /// <param name="ifi"></param>
         /// <param name="co"></param>
-        public static void CreateReadDocUnidUrl(ref EldarelFileInfo ifi, ControlObject co)
+        public static void CreateReadDocUnidUrl(ref IndiFileInfo ifi, ControlObject co)
         {
 
             var url = co.base_host + "/" + co.DbPath + "/agtFindDocUnid?openagent&maindocunid=" + ifi.MainDocUnid + "&fileunid=" + ifi.Unid;
             ifi.ReadFileDocUrl = url;
         }
 
-        public static void CreateReadEditorDocUnidUrl(ref EldarelFileInfo ifi, ControlObject co)
+        public static void CreateReadEditorDocUnidUrl(ref IndiFileInfo ifi, ControlObject co)
         {
 
             var url = co.base_host + "/" + ifi.DbPath + "/agtFindDocUnid?openagent&maindocunid=" + ifi.MainDocUnid + "&fileunid=" + ifi.Unid;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Data.SqlClient;
-using SimpleUpdater;
 using System.Xml.Serialization;
 using System.Web;
 using NetCoreServer;

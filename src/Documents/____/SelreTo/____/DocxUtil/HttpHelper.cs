@@ -1,4 +1,5 @@
 using System;
+using static SelreTo.IndiDocXServer;
 
 namespace SelreTo
 {

@@ -1,0 +1,6 @@
+namespace SelreTo
+{
+    public class WaterMarkCollection : System.Collections.ObjectModel.ObservableCollection<string>
+    {
+    }
+}

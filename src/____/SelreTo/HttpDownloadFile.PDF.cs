@@ -1,0 +1,9 @@
+namespace SelreTo
+{
+    public partial class HttpDownloadFile
+    {
+        public void AddPDFWaterMark(string path)
+        {
+        }
+    }
+}

@@ -551,6 +551,7 @@ namespace SelreTo
             if (addoredit == "add") Action = 0;
             else Action = 1;
             querystring = CreateUploadStr();
+            Querystring = querystring;
             FileStream = File.Open(LocalFilePath, FileMode.Open, FileAccess.Read);
             WebReader wr = new WebReader(ReadUrl, co);
             wr.OnReadComplete += wr_OnReadComplete;

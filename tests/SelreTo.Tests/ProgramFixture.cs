@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -8,17 +9,27 @@ using Xunit;
 
 namespace SelreTo.Tests
 {
-    // Starts SelreTo once, as Program.Main does, on two free loopback ports.
+    // Starts SelreTo once, as Program.Main does, on two free loopback ports, and the Domino stand-in beside it.
     public class ProgramFixture
     {
         public int HttpPort { get; }
         public int HttpsPort { get; }
+        public DominoServer.DominoServer Domino { get; }
+        public string DominoFolder { get; }
+        public string BaseHost { get; }
+        public const string MainDocUnid = "0123456789ABCDEF0123456789ABCDEF";
 
         public ProgramFixture()
         {
+            DominoFolder = Path.Combine(Path.GetTempPath(), "domino-" + Guid.NewGuid().ToString("N"));
+            int dominoPort = FreePort();
+            BaseHost = "http://127.0.0.1:" + dominoPort;
+            Domino = new DominoServer.DominoServer(dominoPort, DominoFolder);
+            Domino.Start();
             HttpPort = FreePort();
             HttpsPort = FreePort();
             ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            ServicePointManager.DefaultConnectionLimit = 64;
             var main = new Thread(() => Program.Main(new[] { HttpPort.ToString(), HttpsPort.ToString() })) { IsBackground = true };
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
@@ -34,6 +45,39 @@ namespace SelreTo.Tests
             using (var response = request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 return reader.ReadToEnd();
+        }
+
+        // 页面参数：sid、回调和Domino地址
+        public string Page(string sid)
+        {
+            return "sid=" + sid + "&callback=cb&base_host=" + BaseHost + "&DbPath=db.nsf&DocForm=frmAttach&MainDocUNID=" + MainDocUnid + "&UserName=tester&cookie=" + Uri.EscapeDataString("DomAuthSessId=ABC; lang=zh");
+        }
+
+        // 在Domino里建一个附件，并在页面sid上加载它，返回附件的DocUnid
+        public string Seed(string sid, string fileUnid, string fileName, string content)
+        {
+            string qs = MainDocUnid + "<file_unid>" + fileUnid + "</file_unid><file_name>" + fileName + "</file_name><file_size>" + content.Length
+                + "</file_size><file_create>2020-01-02 03:04:05</file_create><CatNum>0</CatNum><UpdateInfo>seeded</UpdateInfo>";
+            string docUnid = Domino.AddDocument(qs, Encoding.UTF8.GetBytes(content));
+            Get("init?" + Page(sid) + "&fileinfo=" + Uri.EscapeDataString("<b>!>" + qs + "<doc_unid>" + docUnid + "</doc_unid></b>"));
+            return docUnid;
+        }
+
+        // 每次运行用新的sid，临时文件夹里的缓存附件不会被下次运行用到
+        public string NewSid(string name)
+        {
+            return name + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
+        public ControlObject Co(string sid)
+        {
+            return IndiDocXServer.controls.First(c => c.sid == sid);
+        }
+
+        public string DominoFile(string docUnid, string name = "file")
+        {
+            string path = Path.Combine(Domino.DocFolder(docUnid), name);
+            return File.Exists(path) ? File.ReadAllText(path) : null;
         }
 
         private static int FreePort()

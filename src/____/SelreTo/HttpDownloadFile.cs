@@ -280,7 +280,7 @@ namespace SelreTo
 
                 if (File.Exists(LocalFilePath))
                 {
-                    if(LocalFilePath.Contains(co.temp_dir))
+                    if(LocalFilePath.Contains(co.temp_dir) && TargetFilePath != LocalFilePath)
                     File.Copy(LocalFilePath, TargetFilePath, true);
                 }
                 file = new FileInfo(LocalFilePath);

@@ -30,6 +30,8 @@ namespace SelreTo.Tests
             HttpsPort = FreePort();
             ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             ServicePointManager.DefaultConnectionLimit = 64;
+            // 测试宿主里System.Drawing会先按名字找user32.dll；先从程序目录加载替身libuser32.so
+            IntPtr foreground = IndiDocXServer.ForegroundWindow.Instance.Handle;
             var main = new Thread(() => Program.Main(new[] { HttpPort.ToString(), HttpsPort.ToString() })) { IsBackground = true };
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
@@ -78,6 +80,56 @@ namespace SelreTo.Tests
         {
             string path = Path.Combine(Domino.DocFolder(docUnid), name);
             return File.Exists(path) ? File.ReadAllText(path) : null;
+        }
+
+        // 像用户一样回答对话框：等它出现，输入路径回车；text为空时按Esc取消
+        public void AnswerDialog(string title, string text)
+        {
+            Xdo("windowfocus " + WaitWindow(title));
+            Thread.Sleep(500);
+            if (text == null)
+                Xdo("key Escape");
+            else
+            {
+                Xdo("type --delay 20 \"" + text + "\"");
+                Xdo("key Return");
+            }
+        }
+
+        // 文件夹对话框里点"Personal"(用户目录)，再点确定
+        public void ChoosePersonalFolder()
+        {
+            Xdo("mousemove --window " + WaitWindow("Browse For Folder") + " 100 86 click 1");
+            Thread.Sleep(500);
+            ClickOk();
+        }
+
+        // 点消息框的确定按钮
+        public void ClickOk()
+        {
+            Xdo("mousemove --window " + WaitWindow("OK") + " 10 10 click 1");
+        }
+
+        private static string WaitWindow(string title)
+        {
+            string id = "";
+            for (int i = 0; i < 150 && id == ""; i++)
+            {
+                id = Xdo("search --onlyvisible --name \"^" + title + "$\"").Split('\n')[0].Trim();
+                if (id == "") Thread.Sleep(100);
+            }
+            return id;
+        }
+
+        private static string Xdo(string args)
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var proc = System.Diagnostics.Process.Start(psi))
+            {
+                string output = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
+                return output;
+            }
         }
 
         private static int FreePort()

@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace SelreTo.Tests
+{
+    // Jobs that open a dialog; the dialog is answered under Xvfb with xdotool, as a person would.
+    [Collection("program")]
+    public class DialogTests
+    {
+        private readonly ProgramFixture p;
+
+        public DialogTests(ProgramFixture program)
+        {
+            p = program;
+        }
+
+        [Fact]
+        public void SaveAsWritesChosenFileAndCancelClosesDiv()
+        {
+            string sid = p.NewSid("saveas");
+            p.Seed(sid, "U6", "saveas.txt", "save me");
+            string target = Path.Combine(Path.GetTempPath(), sid + "-copy.txt");
+
+            Task<string> reply = Task.Run(() => p.Get("SaveFileToLocal?sid=" + sid + "&callback=cb&fileunid=U6"));
+            p.AnswerDialog("Save As", target);
+            Assert.Equal("cb({\"fileinfo\":\"saveas.txt&&" + target + "\"})", reply.Result);
+            Assert.Equal("save me", File.ReadAllText(target));
+
+            reply = Task.Run(() => p.Get("SaveFileToLocal?sid=" + sid + "&callback=cb&fileunid=U6"));
+            p.AnswerDialog("Save As", null);
+            Assert.Equal("closeDiv()", reply.Result);
+        }
+
+        [Fact]
+        public void SaveMultiFilesDownloadsIntoChosenFolderAndZips()
+        {
+            string sid = p.NewSid("multi");
+            string docA = p.Seed(sid, "U7", "a.txt", "first");
+            string docB = p.Domino.AddDocument(ProgramFixture.MainDocUnid + "<file_unid>U8</file_unid>", System.Text.Encoding.UTF8.GetBytes("second"));
+            string a = sid + "a.txt", b = sid + "b.txt";
+            string files = a + "^/db.nsf/0/" + docA + "/$file/U7.txt|" + b + "^/db.nsf/0/" + docB + "/$file/U8.txt|";
+            string home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+
+            Task<string> reply = Task.Run(() => p.Get("SaveMultiFiles?sid=" + sid + "&callback=cb&files=" + Uri.EscapeDataString(files)));
+            p.ChoosePersonalFolder();
+            Assert.Equal("cb({\"fileinfo\":\"" + a + "," + b + "&&" + home.Replace("/", "\\/") + "\\\\" + a + "\"})", reply.Result.Replace(home, home.Replace("/", "\\/")));
+            Assert.Equal("first", File.ReadAllText(Path.Combine(home, a)));
+            Assert.Equal("second", File.ReadAllText(Path.Combine(home, b)));
+
+            reply = Task.Run(() => p.Get("SaveMultiFiles?sid=" + sid + "&callback=cb&zipname=" + sid + ".zip&files=" + Uri.EscapeDataString(files)));
+            p.ChoosePersonalFolder();
+            Assert.StartsWith("cb({\"fileinfo\":\"" + a + "," + b + "&&", reply.Result);
+            string zip = home + "\\" + sid + ".zip";
+            for (int i = 0; i < 50 && !File.Exists(zip); i++) Thread.Sleep(100);
+            Assert.True(File.Exists(zip));
+            foreach (string f in new[] { Path.Combine(home, a), Path.Combine(home, b), zip }) File.Delete(f);
+
+            reply = Task.Run(() => p.Get("SaveMultiFiles?sid=" + sid + "&callback=cb&files=" + Uri.EscapeDataString(files)));
+            p.AnswerDialog("Browse For Folder", null);
+            Assert.Equal("closeDiv()", reply.Result);
+        }
+
+        [Fact]
+        public void AddFileRefusesEmptyForbiddenCommaAndDuplicateFiles()
+        {
+            string sid = p.NewSid("add");
+            p.Get("init?" + p.Page(sid));
+            string dir = Path.Combine(Path.GetTempPath(), sid);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "empty.txt"), "");
+            File.WriteAllText(Path.Combine(dir, "tool.exe"), "MZ");
+            File.WriteAllText(Path.Combine(dir, "a,b.txt"), "comma");
+            File.WriteAllText(Path.Combine(dir, "dup.txt"), "dup");
+
+            Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJDXWL\",\"messageargs\":\"empty.txt\"})", AddFile(sid, Path.Combine(dir, "empty.txt"), ""));
+            Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJBXSC\",\"messageargs\":\"tool.exe\"})", AddFile(sid, Path.Combine(dir, "tool.exe"), ""));
+            Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"TSFH\",\"messageargs\":\"a,b.txt\"})", AddFile(sid, Path.Combine(dir, "a,b.txt"), ""));
+            Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"TJCM\",\"messageargs\":\"dup.txt\"})", AddFile(sid, Path.Combine(dir, "dup.txt"), "&files=dup.txt"));
+        }
+
+        private string AddFile(string sid, string path, string extra)
+        {
+            Task<string> reply = Task.Run(() => p.Get("AddFile?sid=" + sid + "&callback=cb&catnum=0" + extra));
+            p.AnswerDialog("Open", path);
+            return reply.Result;
+        }
+    }
+}

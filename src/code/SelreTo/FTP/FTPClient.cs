@@ -382,7 +382,8 @@ namespace SelreTo
                     DataSocket.Close();
                 }
 
-                throw ex;
+                UploadFile.ErrorMsg = ex.Message;
+                UploadFile.FileState = -1;
             }
         }
 

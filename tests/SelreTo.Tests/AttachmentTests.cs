@@ -62,11 +62,12 @@ namespace SelreTo.Tests
             Assert.Contains("<CatNum>3</CatNum>", p.DominoFile(doc, "querystring.txt"));
             p.Get("DeleteFile?sid=" + sid + "&callback=cb&fileunid=U2");
             Assert.False(Directory.Exists(p.Domino.DocFolder(doc)));
-            Assert.Empty(p.Co(sid)._files);
 
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJBCZ\",\"messageargs\":\"\"})", p.Get("RenamaFile?sid=" + sid + "&callback=cb&fileunid=NONE&newname=x.txt"));
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJBCZ\",\"messageargs\":\"\"})", p.Get("RecatnumFile?sid=" + sid + "&callback=cb&fileunid=NONE&catnum=1"));
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"SCBCZ\",\"messageargs\":\"\"})", p.Get("DeleteFile?sid=" + sid + "&callback=cb&fileunid=NONE"));
+            // 删除的回复先发出，之后才从列表中移除
+            Assert.Empty(p.Co(sid)._files);
         }
 
         [Fact]

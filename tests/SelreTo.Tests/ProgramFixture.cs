@@ -58,9 +58,14 @@ namespace SelreTo.Tests
         // 在Domino里建一个附件，并在页面sid上加载它，返回附件的DocUnid
         public string Seed(string sid, string fileUnid, string fileName, string content)
         {
+            return Seed(sid, fileUnid, fileName, Encoding.UTF8.GetBytes(content));
+        }
+
+        public string Seed(string sid, string fileUnid, string fileName, byte[] content)
+        {
             string qs = MainDocUnid + "<file_unid>" + fileUnid + "</file_unid><file_name>" + fileName + "</file_name><file_size>" + content.Length
                 + "</file_size><file_create>2020-01-02 03:04:05</file_create><CatNum>0</CatNum><UpdateInfo>seeded</UpdateInfo>";
-            string docUnid = Domino.AddDocument(qs, Encoding.UTF8.GetBytes(content));
+            string docUnid = Domino.AddDocument(qs, content);
             Get("init?" + Page(sid) + "&fileinfo=" + Uri.EscapeDataString("<b>!>" + qs + "<doc_unid>" + docUnid + "</doc_unid></b>"));
             return docUnid;
         }

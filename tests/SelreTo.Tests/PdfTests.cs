@@ -1,0 +1,53 @@
+using System.IO;
+using System.Text;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using Xunit;
+
+namespace SelreTo.Tests
+{
+    // A PDF attachment saved silently comes back stamped with the page's WaterMark.
+    [Collection("program")]
+    public class PdfTests
+    {
+        private readonly ProgramFixture p;
+
+        public PdfTests(ProgramFixture program)
+        {
+            p = program;
+        }
+
+        private static byte[] TwoPagePdf()
+        {
+            var output = new MemoryStream();
+            var document = new Document();
+            PdfWriter.GetInstance(document, output);
+            document.Open();
+            document.Add(new Paragraph("page one"));
+            document.NewPage();
+            document.Add(new Paragraph("page two"));
+            document.Close();
+            return output.ToArray();
+        }
+
+        private string SaveSilent(byte[] pdf, string query)
+        {
+            string sid = p.NewSid("pdf");
+            p.Seed(sid, "UP", "doc.pdf", pdf);
+            p.Get("SaveFileToLocalSilent?sid=" + sid + "&callback=cb&fileunid=UP" + query);
+            return p.Co(sid).temp_dir + "\\doc.pdf";
+        }
+
+        [Fact]
+        public void WaterMarkIsStampedOnEveryPageAndOnlyWhenAsked()
+        {
+            byte[] pdf = TwoPagePdf();
+            var reader = new PdfReader(SaveSilent(pdf, "&WaterMark=CONFIDENTIAL"));
+            Assert.Equal(2, reader.NumberOfPages);
+            for (int i = 1; i <= reader.NumberOfPages; i++)
+                Assert.Contains("(CONFIDENTIAL)", Encoding.ASCII.GetString(reader.GetPageContent(i)));
+
+            Assert.Equal(pdf, File.ReadAllBytes(SaveSilent(pdf, "&downloadtype=0")));
+        }
+    }
+}

@@ -10,11 +10,15 @@
 #include <X11/Xlib.h>
 #include <stdint.h>
 
+/* 窗口可能在查询时被关闭：这段时间里忽略X错误，不让Xlib结束进程 */
+static int IgnoreXError(Display *display, XErrorEvent *error) { return 0; }
+
 void *GetForegroundWindow(void)
 {
     Display *display = XOpenDisplay(NULL);
     if (!display)
         return 0;
+    int (*previous)(Display *, XErrorEvent *) = XSetErrorHandler(IgnoreXError);
     Window root, parent, *children = NULL, *inner = NULL;
     unsigned int count = 0, innerCount = 0;
     uintptr_t found = 0;
@@ -35,6 +39,8 @@ void *GetForegroundWindow(void)
         if (children)
             XFree(children);
     }
+    XSync(display, False);
+    XSetErrorHandler(previous);
     XCloseDisplay(display);
     return (void *)found;
 }

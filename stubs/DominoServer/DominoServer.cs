@@ -56,11 +56,6 @@ namespace DominoServer
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
         public string DocFolder(string docUnid)
         {
             return Path.Combine(folder, "docs", docUnid);

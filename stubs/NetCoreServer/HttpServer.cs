@@ -40,12 +40,6 @@ namespace NetCoreServer
             return true;
         }
 
-        public bool Stop()
-        {
-            listener?.Stop();
-            return true;
-        }
-
         private void AcceptLoop()
         {
             while (true)

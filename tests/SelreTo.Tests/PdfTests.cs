@@ -49,5 +49,17 @@ namespace SelreTo.Tests
 
             Assert.Equal(pdf, File.ReadAllBytes(SaveSilent(pdf, "&downloadtype=0")));
         }
+
+        // Helvetica在iTextSharp里没有Identity-H字体，用写好的标准字体；盖章失败(没有角度)时附件保持下载的内容
+        [Fact]
+        public void FontWithoutIdentityHFallsBackAndFailedStampKeepsDownloadedBytes()
+        {
+            byte[] pdf = TwoPagePdf();
+            var reader = new PdfReader(SaveSilent(pdf, "&WaterMark=INTERNAL-ONLY&WaterMarkParam=Helvetica%7C1%7C255%7C45"));
+            for (int i = 1; i <= reader.NumberOfPages; i++)
+                Assert.Contains("(INTERNAL-ONLY)", Encoding.ASCII.GetString(reader.GetPageContent(i)));
+
+            Assert.Equal(pdf, File.ReadAllBytes(SaveSilent(pdf, "&WaterMark=INTERNAL-ONLY&WaterMarkParam=Helvetica%7C1%7C255")));
+        }
     }
 }

@@ -19,12 +19,13 @@ namespace SelreTo
                     BaseFont font = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.WINANSI, BaseFont.NOT_EMBEDDED);
                     FontFactory.RegisterDirectories();
                     if (FontFactory.IsRegistered(wp[0]))
-                        font = FontFactory.GetFont(wp[0], BaseFont.IDENTITY_H, BaseFont.EMBEDDED).BaseFont;
+                        font = FontFactory.GetFont(wp[0], BaseFont.IDENTITY_H, BaseFont.EMBEDDED).BaseFont ?? font;
                     //Word的颜色值为 R + G*256 + B*65536
                     int color = Convert.ToInt32(wp[2]);
                     BaseColor fill = new BaseColor(color & 0xFF, (color >> 8) & 0xFF, (color >> 16) & 0xFF);
                     PdfReader reader = new PdfReader(File.ReadAllBytes(path));
-                    using (FileStream output = new FileStream(path, FileMode.Create))
+                    //先盖到内存里，成功后再写回附件，失败时附件保持下载的内容
+                    using (MemoryStream output = new MemoryStream())
                     {
                         PdfStamper stamper = new PdfStamper(reader, output);
                         for (int i = 1; i <= reader.NumberOfPages; i++)
@@ -38,6 +39,7 @@ namespace SelreTo
                             over.EndText();
                         }
                         stamper.Close();
+                        File.WriteAllBytes(path, output.ToArray());
                     }
                     reader.Close();
                 }

@@ -56,7 +56,7 @@ namespace SelreTo
                                             fileurl = co.base_host + fileurl;
                                     }
                                 }
-                                if (File.Exists(savepath + "\\" + filename))
+                                if (File.Exists(Path.Combine(savepath, filename)))
                                 {
                                     DialogResult dr = DialogResult.No;
                                     switch (co.Languages)
@@ -79,18 +79,18 @@ namespace SelreTo
                                     string srcpath = co.temp_dir + "\\" + filename;
                                     if (File.Exists(srcpath))
                                     {
-                                        File.Copy(srcpath, savepath + "\\" + filename, true);
+                                        File.Copy(srcpath, Path.Combine(savepath, filename), true);
                                     }
                                     else
                                     {
                                         m_CreateDebugLogTxt("下载附件链接=" + fileurl, true);
                                         string url = fileurl;
-                                        FileStream fs = new FileStream(savepath + "/" + filename, FileMode.Create);
+                                        FileStream fs = new FileStream(Path.Combine(savepath, filename), FileMode.Create);
                                         HttpDownloadFile httpdownload = new HttpDownloadFile(url, fs, co);
                                         httpdownload.downloadtype = co.DownloadType;
-                                        httpdownload.LocalFilePath = savepath + "\\" + filename;
+                                        httpdownload.LocalFilePath = Path.Combine(savepath, filename);
                                         httpdownload.FileName = filename;
-                                        httpdownload.SavePath = savepath + "\\" + filename;
+                                        httpdownload.SavePath = Path.Combine(savepath, filename);
                                         co._downloadfiles.Add(httpdownload);
                                     }
                                 }
@@ -102,7 +102,7 @@ namespace SelreTo
                             co._downloadfiles.StartDownload(co.Cookie);
                         }
                         else
-                            closeSaveFileProcess(filename + "&&" + savepath + "\\" + filename, co);
+                            closeSaveFileProcess(filename + "&&" + Path.Combine(savepath, filename), co);
                     }
                 }
                 else

@@ -46,17 +46,26 @@ namespace SelreTo.Tests
 
             Task<string> reply = Task.Run(() => p.Get("SaveMultiFiles?sid=" + sid + "&callback=cb&files=" + Uri.EscapeDataString(files)));
             p.ChoosePersonalFolder();
-            Assert.Equal("cb({\"fileinfo\":\"" + a + "," + b + "&&" + home.Replace("/", "\\/") + "\\\\" + a + "\"})", reply.Result.Replace(home, home.Replace("/", "\\/")));
+            Assert.Equal("cb({\"fileinfo\":\"" + a + "," + b + "&&" + Path.Combine(home, a).Replace("\\", "\\\\") + "\"})", reply.Result);
             Assert.Equal("first", File.ReadAllText(Path.Combine(home, a)));
             Assert.Equal("second", File.ReadAllText(Path.Combine(home, b)));
+            foreach (string f in new[] { a, b }) File.Delete(Path.Combine(home, f));
 
             reply = Task.Run(() => p.Get("SaveMultiFiles?sid=" + sid + "&callback=cb&zipname=" + sid + ".zip&files=" + Uri.EscapeDataString(files)));
             p.ChoosePersonalFolder();
             Assert.StartsWith("cb({\"fileinfo\":\"" + a + "," + b + "&&", reply.Result);
-            string zip = home + "\\" + sid + ".zip";
-            for (int i = 0; i < 50 && !File.Exists(zip); i++) Thread.Sleep(100);
-            Assert.True(File.Exists(zip));
-            foreach (string f in new[] { Path.Combine(home, a), Path.Combine(home, b), zip }) File.Delete(f);
+            // 压缩后删除下载的文件
+            for (int i = 0; i < 50 && File.Exists(Path.Combine(home, b)); i++) Thread.Sleep(100);
+            Assert.False(File.Exists(Path.Combine(home, a)) || File.Exists(Path.Combine(home, b)));
+            string zip = Path.Combine(home, sid + ".zip");
+            using (var z = new ICSharpCode.SharpZipLib.Zip.ZipFile(zip))
+            {
+                Assert.Equal(2, z.Count);
+                foreach (var entry in new[] { new[] { a, "first" }, new[] { b, "second" } })
+                    using (var reader = new StreamReader(z.GetInputStream(z.GetEntry(entry[0]))))
+                        Assert.Equal(entry[1], reader.ReadToEnd());
+            }
+            File.Delete(zip);
 
             reply = Task.Run(() => p.Get("SaveMultiFiles?sid=" + sid + "&callback=cb&files=" + Uri.EscapeDataString(files)));
             p.AnswerDialog("Browse For Folder", null);

@@ -626,7 +626,10 @@ namespace SelreTo
             }
             catch (Exception ex)
             {
-
+                //文件被占用等打开失败时释放文件并记录，附件仍未上传
+                Uploading = false;
+                if (FileStream != null) FileStream.Close();
+                this.m_CreateTimeLogTxt("上传附件error=" + ex.Message);
             }
         }
 
@@ -722,7 +725,7 @@ namespace SelreTo
                 else
                 {
                     Uploading = false;
-                    FileStream.Close();
+                    if (FileStream != null) FileStream.Close();
                     closeuploadProcess();
                     this.m_CreateTimeLogTxt("可能由于会话过期,附件提交失败,请重新页面登录提交！");
 
@@ -731,7 +734,7 @@ namespace SelreTo
             catch (Exception ex)
             {
                 Uploading = false;
-                FileStream.Close();
+                if (FileStream != null) FileStream.Close();
                 closeuploadProcess();
                 this.m_CreateTimeLogTxt("可能由于会话过期,附件提交失败,请重新页面登录提交！ex" + ex.ToString());
 

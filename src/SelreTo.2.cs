@@ -133,7 +133,7 @@ namespace SelreTo
                     {
                         //onlyoffice 取得表单文件名应为p1606191541333757
                         pageFileName = pageNumUrl.Split((new string[] { "fileName" }), StringSplitOptions.RemoveEmptyEntries)[1];
-                        pageFileName = pageFileName.Substring(1, pageFileName.Length - 1);
+                        pageFileName = System.IO.Path.GetFileName(pageFileName.Substring(1, pageFileName.Length - 1));
                     }
                     co.pagepicpath = co.temp_dir + "\\" + pageFileName;
                     if (!System.IO.File.Exists(co.pagepicpath))
@@ -163,7 +163,7 @@ namespace SelreTo
                     {
                         //onlyoffice 取得表单文件名应为p1606191541333757
                         pageFileName = pageHeaderUrl.Split((new string[] { "fileName" }), StringSplitOptions.RemoveEmptyEntries)[1];
-                        pageFileName = pageFileName.Substring(1, pageFileName.Length - 1);
+                        pageFileName = System.IO.Path.GetFileName(pageFileName.Substring(1, pageFileName.Length - 1));
                     }
                     co.pageheaderpath = co.temp_dir + "\\" + pageFileName;
                     if (!System.IO.File.Exists(co.pageheaderpath))
@@ -209,7 +209,7 @@ namespace SelreTo
                     {
                         //onlyoffice 取得表单文件名应为p1606191541333757
                         watermarkFileName = watermarkUrl.Split((new string[] { "fileName" }), StringSplitOptions.RemoveEmptyEntries)[1];
-                        watermarkFileName = watermarkFileName.Substring(1, watermarkFileName.Length - 1);
+                        watermarkFileName = System.IO.Path.GetFileName(watermarkFileName.Substring(1, watermarkFileName.Length - 1));
                     }
                     co.watermarkpath = co.temp_dir + "\\" + watermarkFileName;
                     if (!System.IO.File.Exists(co.watermarkpath))
@@ -238,7 +238,7 @@ namespace SelreTo
                     {
                         //onlyoffice 取得表单文件名应为p1606191541333757
                         fileName = url.Split((new string[] { "fileName" }), StringSplitOptions.RemoveEmptyEntries)[1];
-                        fileName = fileName.Substring(1, fileName.Length - 1);
+                        fileName = System.IO.Path.GetFileName(fileName.Substring(1, fileName.Length - 1));
                     }
                     co.savepath = co.temp_dir + "\\" + fileName;
                     System.IO.Stream output = System.IO.File.Create(co.savepath);
@@ -315,7 +315,7 @@ namespace SelreTo
                         {
                             //onlyoffice 取得表单文件名应为p1606191541333757
                             fileName = co.model_url.Split((new string[] { "fileName" }), StringSplitOptions.RemoveEmptyEntries)[1];
-                            fileName = fileName.Substring(1, fileName.Length - 1);
+                            fileName = System.IO.Path.GetFileName(fileName.Substring(1, fileName.Length - 1));
                         }
                         var savepath1 = co.temp_dir + "\\" + fileName;
                         System.IO.Stream output = System.IO.File.Create(savepath1);
@@ -424,7 +424,7 @@ namespace SelreTo
                             dlc.co.httpsession.SendResponseAsync(dlc.co.Response.MakeGetResponse(responseCallback));
                     }
                 }
-                dlc.co._downloadfiles.AllFilesFinished -= _downloadfilesFinished;
+                dlc.co._downloadfiles.AllFilesFinished -= _downloadTempFilesFinished;
             }
         }
 
@@ -518,7 +518,7 @@ namespace SelreTo
                     {
                         //onlyoffice 取得表单文件名应为p1606191541333757
                         fname = fname1.Split((new string[] { "fileName" }), StringSplitOptions.RemoveEmptyEntries)[1];
-                        fname = fname.Substring(1, fname.Length - 1);
+                        fname = System.IO.Path.GetFileName(fname.Substring(1, fname.Length - 1));
                     }
                     fpath = co.temp_dir + "\\" + fname;
                     fileurl = fname1;
@@ -538,7 +538,7 @@ namespace SelreTo
                     {
                         //onlyoffice 取得表单文件名应为p1606191541333757
                         fname = fname2.Split((new string[] { "fileName" }), StringSplitOptions.RemoveEmptyEntries)[1];
-                        fname = fname.Substring(1, fname.Length - 1);
+                        fname = System.IO.Path.GetFileName(fname.Substring(1, fname.Length - 1));
                     }
                     fpath1 = co.temp_dir + "\\" + fname;
                     fileurl1 = fname2;

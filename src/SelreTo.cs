@@ -181,7 +181,8 @@ namespace SelreTo
             catch (Exception exc)
             {
                 Console.WriteLine("Exception during processing {0}", exc);
-
+                //压缩失败时抛出，调用方不删除已下载的文件
+                throw;
             }
         }
         public static void SaveFileToLocalSilent(ControlObject co)

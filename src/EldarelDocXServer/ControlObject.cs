@@ -145,7 +145,7 @@ namespace SelreTo
         {
             foreach (ControlObject item in this)
             {
-                if (item.Handle.Equals(id))
+                if (item.Handle.ToString().Equals(id))
                 {
                     return item;
                 }

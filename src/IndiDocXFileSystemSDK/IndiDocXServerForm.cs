@@ -242,6 +242,8 @@ namespace SelreTo
         }
             catch (Exception ex)
             {
+                //图片没有写成时不返回路径
+                return null;
             }
             return Path;
         }

@@ -37,6 +37,9 @@ namespace SelreTo
                 if (oDoc2.ProtectionType != -1)
                     UnprotectWord(oWord, co.wordpsw);
             }
+            //word无法启动时已提示，不再比较
+            if (oWord == null)
+                return;
 
             //Compare the two documents
             oWord.CompareDocuments(oDoc, oDoc2);

@@ -28,7 +28,11 @@ namespace SelreTo
                     if (co != null) controls.Remove(co);
                     co = new ControlObject();
                     co.sid = sid;
-                    co.temp_dir = Path.Combine(Path.GetTempPath(), "SelreTo", sid);
+                    string tempbase = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "SelreTo"));
+                    co.temp_dir = Path.GetFullPath(Path.Combine(tempbase, sid));
+                    //页面的临时文件夹须在SelreTo临时目录之内
+                    if (co.temp_dir != tempbase && !co.temp_dir.StartsWith(tempbase + Path.DirectorySeparatorChar))
+                        throw new ArgumentException("sid=" + sid);
                     Directory.CreateDirectory(co.temp_dir);
                     CreateParamAndUrl(ref co);
                     initFTPClient();
@@ -45,7 +49,8 @@ namespace SelreTo
                 initFileinfo(ref co);
                 activeco = co;
                 ct = co;
-                Thread t = new Thread(() => RunAction(path, co));
+                //param按线程保存，操作线程使用本次请求的参数
+                Thread t = new Thread(() => { param = nvc; RunAction(path, co); });
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
             }

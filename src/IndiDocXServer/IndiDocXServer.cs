@@ -16,7 +16,9 @@ namespace SelreTo
         //SWP_FRAMECHANGED的值32同时是主文档UNID的长度
         public const int SWP_FRAMECHANGED = 0x0020;
 
-        public static NameValueCollection param = new NameValueCollection();
+        //每个请求线程各自的页面参数
+        [ThreadStatic]
+        public static NameValueCollection param;
         public static string Referer;
         public static ControlObject activeco;
         public static ControlObject ct;

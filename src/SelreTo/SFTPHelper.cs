@@ -213,35 +213,34 @@ namespace SelreTo
             public void ActionDownload(ulong s)
             {
 
+                //开始时间和上次进度用下载开始时的字段，不在每次回调时重置
                 double size = 0d;
-                double ppSend = 0d;
                 double pp = 0d;
                 double p1 = 0d;
                 double t1 = length / 1024 / 1024;
                 double totalMb = Math.Round(t1, 3);
                 double speed = 0d;
                 double leftse = 0d;
-                DateTime start = DateTime.Now;
                 double p2 = 0d;
                 double ss = 0d;
 
                 size = s;
 
                 p1 = (double)size / length * 100;
-                if (p1 - ppSend > 1 || p1 == 100)
+                if (p1 - oldpp > 1 || p1 == 100)
                 {
                     pp = UtilTool.CreatePercent(p1);
                     TimeSpan ts = DateTime.Now.Subtract(start);
                     ss = ts.TotalSeconds;
                     p2 = UtilTool.ConvertByteToMB(size) / ss;
                     speed = UtilTool.CreatePercent(p2);
-                    leftse = UtilTool.ConvertByteToMB((length - size)) / speed;
+                    leftse = UtilTool.ConvertByteToMB((length - size)) / p2;
                     leftse = Math.Round(leftse, 0);
                     UploadFile.DownloadPercent = pp;
                     UploadFile.DownloadSpeed = speed;
                     UploadFile.DownloadLeftTime = leftse;
 
-                    ppSend = p1;
+                    oldpp = p1;
                 }
                 if (size == length)
                 {
@@ -263,8 +262,9 @@ namespace SelreTo
                     TimeSpan ts = DateTime.Now.Subtract(start);
                     double ss = ts.TotalSeconds;
                     p2 = UtilTool.ConvertByteToMB(uploaded) / ss;
-                    speed = Math.Round(p2, 0);
-                    leftse = UtilTool.ConvertByteToMB((length - uploaded)) / speed;
+                    //速度保留两位小数，剩余时间按未取整的速度计算
+                    speed = Math.Round(p2, 2);
+                    leftse = UtilTool.ConvertByteToMB((length - uploaded)) / p2;
                     leftse = Math.Round(leftse, 0);
                     if (UploadFile != null)
                     {

@@ -12,9 +12,9 @@ namespace SelreTo
     {
         private static void ConvertAndUpdate(string filepath,bool uplaodpic,ControlObject co)
         {
+            dynamic winword = null;
             try
             {
-                dynamic winword;
                 IList<string> picpath = null;
                 FileStream fs = File.Open(filepath,FileMode.Open);
                 if (fs.CanWrite){
@@ -131,7 +131,7 @@ namespace SelreTo
                         }
                         else{
                             string dt = JsonHepler.StrinToJson(base64Encode(co.HTML),"HTML");
-                            byte[] a = System.Text.Encoding.Default.GetBytes(co.Callback+"("+co.HTML+")");
+                            byte[] a = System.Text.Encoding.Default.GetBytes(co.Callback+"("+dt+")");
                             dt = System.Text.Encoding.Default.GetString(a,0,a.Length);
                             if (co.sslsession != null)
                                 co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
@@ -147,6 +147,9 @@ namespace SelreTo
             }
             catch (Exception e){
                 m_CreateDebugLogTxt(e.Message,true);
+                //打开文档或设置视图出错时关闭word进程，0 = wdDoNotSaveChanges
+                if (winword != null)
+                    winword.Quit(0);
             }
         }
     }

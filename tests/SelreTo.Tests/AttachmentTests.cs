@@ -68,6 +68,13 @@ namespace SelreTo.Tests
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"SCBCZ\",\"messageargs\":\"\"})", p.Get("DeleteFile?sid=" + sid + "&callback=cb&fileunid=NONE"));
             // 删除的回复先发出，之后才从列表中移除
             Assert.Empty(p.Co(sid)._files);
+
+            // 读不到上传页面时提示会话过期
+            string down = p.NewSid("down");
+            string fileinfo = "<b>!>" + ProgramFixture.MainDocUnid + "<file_unid>U9</file_unid><file_name>gone.txt</file_name><file_size>4</file_size><doc_unid>D9</doc_unid></b>";
+            p.Get("init?sid=" + down + "&callback=cb&base_host=http://127.0.0.1:9&DbPath=db.nsf&DocForm=frmAttach&cookie=a%3Db&fileinfo=" + System.Uri.EscapeDataString(fileinfo));
+            System.Threading.Tasks.Task.Run(() => p.Get("RenamaFile?sid=" + down + "&callback=cb&fileunid=U9&newname=gone2.txt"));
+            Assert.True(p.ClickOk());
         }
 
         [Fact]

@@ -67,13 +67,25 @@ namespace SelreTo.Tests
             }
             File.Delete(zip);
 
+            // 压缩文件建不成时保留下载的文件
+            string busy = Path.Combine(home, sid + "-busy.zip");
+            Directory.CreateDirectory(busy);
+            reply = Task.Run(() => p.Get("SaveMultiFiles?sid=" + sid + "&callback=cb&zipname=" + sid + "-busy.zip&files=" + Uri.EscapeDataString(files)));
+            p.ChoosePersonalFolder();
+            Assert.StartsWith("cb({\"fileinfo\":\"" + a + "," + b + "&&", reply.Result);
+            Thread.Sleep(1000);
+            Assert.Equal("first", File.ReadAllText(Path.Combine(home, a)));
+            Assert.Equal("second", File.ReadAllText(Path.Combine(home, b)));
+            foreach (string f in new[] { a, b }) File.Delete(Path.Combine(home, f));
+            Directory.Delete(busy);
+
             reply = Task.Run(() => p.Get("SaveMultiFiles?sid=" + sid + "&callback=cb&files=" + Uri.EscapeDataString(files)));
             p.AnswerDialog("Browse For Folder", null);
             Assert.Equal("closeDiv()", reply.Result);
         }
 
         [Fact]
-        public void AddFileRefusesEmptyForbiddenCommaAndDuplicateFiles()
+        public void AddFileRefusesEmptyForbiddenCommaDuplicateUnacceptedAndTooManyFiles()
         {
             string sid = p.NewSid("add");
             p.Get("init?" + p.Page(sid));
@@ -85,9 +97,33 @@ namespace SelreTo.Tests
             File.WriteAllText(Path.Combine(dir, "dup.txt"), "dup");
 
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJDXWL\",\"messageargs\":\"empty.txt\"})", AddFile(sid, Path.Combine(dir, "empty.txt"), ""));
+            // 被拒绝的文件不作为上传路径
+            Thread.Sleep(500);
+            Assert.Equal("", IndiDocXServer.FilesStatus);
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJBXSC\",\"messageargs\":\"tool.exe\"})", AddFile(sid, Path.Combine(dir, "tool.exe"), ""));
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"TSFH\",\"messageargs\":\"a,b.txt\"})", AddFile(sid, Path.Combine(dir, "a,b.txt"), ""));
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"TJCM\",\"messageargs\":\"dup.txt\"})", AddFile(sid, Path.Combine(dir, "dup.txt"), "&files=dup.txt"));
+
+            // 允许类型在禁止类型保留默认值时也检查，符合其中任一类型即可
+            string accept = p.NewSid("accept");
+            p.Get("init?" + p.Page(accept) + "&AcceptFileType=" + Uri.EscapeDataString(".txt|.doc"));
+            File.WriteAllText(Path.Combine(dir, "note.pdf"), "pdf");
+            File.WriteAllText(Path.Combine(dir, "note.doc"), "doc");
+            Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJBXSC\",\"messageargs\":\"note.pdf\"})", AddFile(accept, Path.Combine(dir, "note.pdf"), ""));
+            Assert.Equal("cb({\"querystring\":\"" + IndiDocXServer.base64Encode(Path.Combine(dir, "note.doc")) + "\"})", AddFile(accept, Path.Combine(dir, "note.doc"), ""));
+
+            // 超过附件数量时只提示一次，不再处理所选文件
+            string many = p.NewSid("many");
+            p.Get("init?" + p.Page(many) + "&MaxAttachCount=1");
+            string two = Path.Combine(dir, "two");
+            Directory.CreateDirectory(two);
+            File.WriteAllText(Path.Combine(two, "one.txt"), "one");
+            File.WriteAllText(Path.Combine(two, "two.txt"), "two");
+            Task<string> reply = Task.Run(() => p.Get("AddFile?sid=" + many + "&callback=cb&catnum=0"));
+            p.ChooseTwoFiles(two);
+            Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"CGXZSL\",\"messageargs\":\"1\"})", reply.Result);
+            Thread.Sleep(500);
+            Assert.Equal("", IndiDocXServer.FilesStatus);
         }
 
         private string AddFile(string sid, string path, string extra)

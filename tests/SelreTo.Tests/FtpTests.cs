@@ -115,6 +115,8 @@ namespace SelreTo.Tests
                 Assert.StartsWith("cb([{", reply.Result);
                 WaitFor(() => File.Exists(target) && new FileInfo(target).Length == 150000);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(UploadDir, md5 + ".bin")), File.ReadAllBytes(target));
+                // 速度按下载开始以来的时间计算
+                Assert.InRange(IndiDocXServer.ff.DownloadSpeed, 0.01, 1000);
             }
         }
 
@@ -170,6 +172,30 @@ namespace SelreTo.Tests
             WaitFor(() => refused.FileState == -1);
             Assert.Equal(-1, refused.FileState);
             Assert.StartsWith("Conn:", refused.ErrorMsg);
+
+            // 服务器接受连接后立即关闭：重试几次后报错，而不是一直重试
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            Task.Run(() => listener.AcceptTcpClient().Close());
+            Task connect = Task.Run(() => new FTPClient("127.0.0.1", "ftptest", "ftppass", null, port).Connect());
+            Assert.True(((IAsyncResult)connect).AsyncWaitHandle.WaitOne(30000));
+            Assert.True(connect.IsFaulted);
+            listener.Stop();
+        }
+
+        // 慢速上传(约0.25MB/秒)时速度和剩余时间
+        [Fact]
+        public void SlowSftpUploadShowsSpeedAndTimeLeft()
+        {
+            var file = new FtpFile();
+            var sftp = new SFTPHelper.SFTPOperation("127.0.0.1", "22", "ftptest", "ftppass", "upload", null, file);
+            using (var fs = File.OpenRead(NewFile(".bin", 1024 * 1024)))
+                sftp.InitFile(fs);
+            Thread.Sleep(1000);
+            sftp.ActionUpdate(256 * 1024);
+            Assert.InRange(file.Speed, 0.2, 0.25);
+            Assert.InRange(file.LeftTime, 3, 4);
         }
     }
 }

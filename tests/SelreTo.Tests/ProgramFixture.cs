@@ -109,10 +109,27 @@ namespace SelreTo.Tests
             ClickOk();
         }
 
-        // 点消息框的确定按钮
-        public void ClickOk()
+        // 打开对话框里进入文件夹，按住Ctrl点选前两个文件，回车
+        public void ChooseTwoFiles(string folder)
         {
-            Xdo("mousemove --window " + WaitWindow("OK") + " 10 10 click 1");
+            string id = WaitWindow("Open");
+            Xdo("windowfocus " + id);
+            Thread.Sleep(500);
+            Xdo("type --delay 20 \"" + folder + "\"");
+            Xdo("key Return");
+            Thread.Sleep(1000);
+            Xdo("mousemove --window " + id + " 138 46 click 1");
+            Xdo("keydown ctrl mousemove --window " + id + " 138 64 click 1 keyup ctrl");
+            Thread.Sleep(300);
+            Xdo("key Return");
+        }
+
+        // 点消息框的确定按钮，返回消息框是否出现
+        public bool ClickOk()
+        {
+            string id = WaitWindow("OK");
+            Xdo("mousemove --window " + id + " 10 10 click 1");
+            return id != "";
         }
 
         private static string WaitWindow(string title)

@@ -70,17 +70,23 @@ namespace SelreTo.Tests
             dc.Add(new HttpDownloadFile(p.BaseHost + "/db.nsf/0/" + doc + "/$file/UA.txt", File.Create(good), co) { SavePath = good });
             string missing = Path.Combine(co.temp_dir, "missing.txt");
             dc.Add(new HttpDownloadFile(p.BaseHost + "/db.nsf/0/NODOC/$file/X.txt", File.Create(missing), co) { SavePath = missing });
-            int finished = 0;
+            // 没有base_host的相对地址建不成请求
+            string relative = Path.Combine(co.temp_dir, "relative.txt");
+            dc.Add(new HttpDownloadFile("db.nsf/0/NODOC/$file/Y.txt", File.Create(relative), co) { SavePath = relative });
+            int finished = 0, missingDone = 0;
             dc.AllFilesFinished += (s, e) => Interlocked.Increment(ref finished);
+            dc[1].DownloadComplete += (s, e) => Interlocked.Increment(ref missingDone);
 
             dc.StartDownload("DomAuthSessId=ABC");
+            p.ClickOk();
             p.ClickOk();
             for (int i = 0; i < 50 && finished == 0; i++) Thread.Sleep(100);
             Thread.Sleep(500);
 
             Assert.Equal(1, finished);
+            Assert.Equal(1, missingDone);
             Assert.Equal("good", File.ReadAllText(good));
-            Assert.False(File.Exists(missing));
+            Assert.False(File.Exists(missing) || File.Exists(relative));
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SelreTo.Tests
@@ -28,6 +30,16 @@ namespace SelreTo.Tests
             program.Get("init?callback=cb&sid=keep&base_host=http://127.0.0.1:9&DbPath=db.nsf&DocForm=frm&fileinfo=" + Uri.EscapeDataString(fileinfo));
             Assert.Equal("cb({\"noupdatesfiles\":\"kept.docx|\"})", program.Get("getFileInfos?callback=cb&sid=keep"));
             Assert.Equal("cb({\"noupdatesfiles\":\"\"})", program.Get("getFileInfos?callback=cb&sid=other"));
+        }
+
+        // 同时到达的请求各用自己的参数
+        [Fact]
+        public void ConcurrentRequestsKeepTheirOwnParameters()
+        {
+            string run = Guid.NewGuid().ToString("N").Substring(0, 6);
+            var replies = Enumerable.Range(0, 16).Select(i => Task.Run(() => program.Get("UpdateFTPFile?sid=race" + run + i + "&callback=cb" + i))).ToArray();
+            for (int i = 0; i < replies.Length; i++)
+                Assert.StartsWith("cb" + i + "(", replies[i].Result);
         }
     }
 }

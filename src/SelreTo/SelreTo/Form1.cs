@@ -41,7 +41,7 @@ namespace SelreTo
                 m_CreateDebugLogTxt("获取的文档保护类型为：" + protectType.ToString(), true);
                 if (protectType > -1)
                 {
-                    document.Unprotect("<DOCUMENT_PASSWORD>");
+                    document.Unprotect(string.IsNullOrEmpty(psw) ? "<DOCUMENT_PASSWORD>" : psw);
                 }
             }
             catch

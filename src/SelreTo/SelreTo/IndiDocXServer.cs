@@ -209,6 +209,7 @@ namespace SelreTo
                                 if (curco.MaxAttachCount < dialog.FileNames.Count())
                                 {
                                     closeSeletProcess(curco, "CGXZSL", curco.MaxAttachCount.ToString());
+                                    return;
                                 }
                             }
                             FileInfo info = new FileInfo(filenames);
@@ -272,16 +273,16 @@ namespace SelreTo
                                         continue;
                                     }
                                 }
-                                else if(!string.IsNullOrEmpty(curco.AcceptFileExtends))
+                                if(!string.IsNullOrEmpty(curco.AcceptFileExtends))
                                 {
-                                    bool nojoinup = false;
+                                    bool nojoinup = true;
                                     foreach (string ns in curco.AcceptFileExtends.Split("|".ToCharArray()))
                                     {
                                         if (!string.IsNullOrEmpty(ns))
                                         {
-                                            if (!ns.Equals(info.Extension.ToLower()))
+                                            if (ns.Equals(info.Extension.ToLower()))
                                             {
-                                                nojoinup = true;
+                                                nojoinup = false;
                                             }
                                         }
                                     }
@@ -364,6 +365,9 @@ namespace SelreTo
                         foreach (string filenames in dialog.FileNames)
                         {
                             FileInfo info = new FileInfo(filenames);
+                            //被拒绝的附件不作为上传路径返回
+                            if (noupfilefilelist.Contains(info.Name) || fileerror.Contains(info.Name) || nullfilelist.Contains(info.Name) || bigfilelist.Contains(info.Name) || splitchangefilelist.Contains(info.Name) || nojoinupfilelist.Contains(info.Name))
+                                continue;
                             needuploadcount++;
                             if (string.IsNullOrEmpty(FilesStatus))
                                 FilesStatus = info.FullName;
@@ -704,7 +708,8 @@ namespace SelreTo
             try
             {
                 IndiFileInfo fileinfo = co._files.getFileByUnid(co.fileoperation["fileunid"]);
-                string newname = co.fileoperation["newname"];
+                //新文件名只取文件名部分，复制的附件留在临时目录内
+                string newname = Path.GetFileName(co.fileoperation["newname"]);
                 if (fileinfo != null)
                 {
                     //创建附件时加载的都是新附件所以需要进行转换

@@ -197,6 +197,15 @@ namespace SelreTo
             }
             catch (Exception ex)
             {
+                //请求无法创建时与下载出错一样提示并触发完成事件
+                MessageBox.Show(GetWindowHandle(), "下载附件异常:" + ex.Message);
+                m_CreateTimeLogTxt("创建下载请求报错了，直接触发完成事件+" + ex.Message + ex.StackTrace);
+                if (localStream != null) localStream.Close();
+                if (!string.IsNullOrEmpty(SavePath)) File.Delete(SavePath);
+                if (DownloadComplete != null)
+                {
+                    DownloadComplete(this, null);
+                }
             }
         }
         public static IWin32Window GetWindowHandle()
@@ -262,6 +271,8 @@ namespace SelreTo
                 {
                     DownloadComplete(this, null);
                 }
+                //已触发完成事件，不再处理未下载完整的文件
+                return;
             }
             finally
             {

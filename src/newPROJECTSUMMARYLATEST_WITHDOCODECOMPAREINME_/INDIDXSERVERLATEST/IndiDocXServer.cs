@@ -22,6 +22,7 @@ namespace SelreTo
         /// </summary>
         public static void ImportDocToEditor(bool showselect, ControlObject co)
         {
+            dynamic wordApp = null, document = null;
             try
             {
                 if (showselect)
@@ -38,7 +39,6 @@ namespace SelreTo
                     string word = System.Windows.Forms.Clipboard.GetText();
                     co.savepath = co.temp_dir + "\\副本文档.doc";
                     if (File.Exists(co.savepath)) File.Delete(co.savepath);
-                    dynamic wordApp = null, document = null;
                     wordApp = CreateWordObject(co);
                     if (wordApp != null)
                     {
@@ -56,6 +56,9 @@ namespace SelreTo
             catch (Exception exception)
             {
                 getError(exception);
+                //粘贴、新建或保存出错时关闭隐藏的word进程，0 = wdDoNotSaveChanges
+                if (wordApp != null)
+                    wordApp.Quit(0);
             }
 
         }

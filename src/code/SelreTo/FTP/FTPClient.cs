@@ -95,7 +95,7 @@ namespace SelreTo
                 args.UserToken = MainSocket;
                 args.RemoteEndPoint = endPoint;
                 args.Completed += new EventHandler<SocketAsyncEventArgs>(connect_Completed);
-                MainSocket.ConnectAsync(args);
+                if (!MainSocket.ConnectAsync(args)) ThreadPool.QueueUserWorkItem(s => connect_Completed(MainSocket, args));
 
                 if (mytimer == null)
                 {
@@ -141,7 +141,7 @@ namespace SelreTo
                 receiveargs.UserToken = MainSocket;
                 receiveargs.Completed += new EventHandler<SocketAsyncEventArgs>(connectReceive_Completed);
 
-                MainSocket.ReceiveAsync(receiveargs);
+                if (!MainSocket.ReceiveAsync(receiveargs)) ThreadPool.QueueUserWorkItem(s => connectReceive_Completed(MainSocket, receiveargs));
 
                 if (mytimer == null)
                 {
@@ -202,7 +202,7 @@ namespace SelreTo
                     if (dashchar.Equals("-"))
                     {
                         //如果收到是多行数据则再次监听
-                        MainSocket.ReceiveAsync(e);
+                        if (!MainSocket.ReceiveAsync(e)) ThreadPool.QueueUserWorkItem(s => connectReceive_Completed(MainSocket, e));
                     }
                     else
                         ProceedNextCommand();
@@ -242,7 +242,7 @@ namespace SelreTo
             args.RemoteEndPoint = endPoint;
             args.Completed += new EventHandler<SocketAsyncEventArgs>(send_Completed);
 
-            MainSocket.SendAsync(args);
+            if (!MainSocket.SendAsync(args)) ThreadPool.QueueUserWorkItem(s => send_Completed(MainSocket, args));
         }
 
         Encoding UTF = Encoding.UTF8;
@@ -255,7 +255,7 @@ namespace SelreTo
                 receiveargs.UserToken = MainSocket;
                 receiveargs.Completed += new EventHandler<SocketAsyncEventArgs>(receive_Completed);
 
-                MainSocket.ReceiveAsync(receiveargs);
+                if (!MainSocket.ReceiveAsync(receiveargs)) ThreadPool.QueueUserWorkItem(s => receive_Completed(MainSocket, receiveargs));
             }
             catch (Exception ex)
             {
@@ -853,7 +853,7 @@ namespace SelreTo
             download_args.SetBuffer(downloadbys, 0, downloadbys.Length);
             download_args.UserToken = DataSocket;
             download_args.Completed += new EventHandler<SocketAsyncEventArgs>(download_args_Completed);
-            DataSocket.ReceiveAsync(download_args);
+            if (!DataSocket.ReceiveAsync(download_args)) ThreadPool.QueueUserWorkItem(s => download_args_Completed(DataSocket, download_args));
         }
 
         SocketAsyncEventArgs download_args = new SocketAsyncEventArgs();
@@ -874,8 +874,8 @@ namespace SelreTo
                     d3 = System.DateTime.Now.Subtract(start);
                     se = d3.TotalSeconds;
                     p2 = UtilTool.ConvertByteToMB(totaldown) / se;
-                    speed = Math.Round(p2, 0);
-                    leftse = UtilTool.ConvertByteToMB(length - totaldown) / speed;
+                    speed = Math.Round(p2, 2);
+                    leftse = UtilTool.ConvertByteToMB(length - totaldown) / p2;
                     leftse = Math.Round(leftse, 0);
                     UploadFile.DownloadPercent = pp;
                     UploadFile.DownloadSpeed = speed;
@@ -894,7 +894,7 @@ namespace SelreTo
                 }
                 else
                 {
-                    DataSocket.ReceiveAsync(e);
+                    if (!DataSocket.ReceiveAsync(e)) ThreadPool.QueueUserWorkItem(s => download_args_Completed(DataSocket, e));
                 }
             }
 
@@ -1108,7 +1108,8 @@ namespace SelreTo
                 file_args.UserToken = DataSocket;
                 file_args.Completed += new EventHandler<SocketAsyncEventArgs>(senddata_Completed);
 
-                DataSocket.SendAsync(file_args);
+                //同步完成时不会触发Completed事件，直接交给回调处理
+                if (!DataSocket.SendAsync(file_args)) ThreadPool.QueueUserWorkItem(s => senddata_Completed(DataSocket, file_args));
             }
             else
             {
@@ -1256,8 +1257,8 @@ namespace SelreTo
                     TimeSpan d3 = System.DateTime.Now.Subtract(start);
                     double second = d3.TotalSeconds;
                     p2 = UtilTool.ConvertByteToMB(uploaded) / second;
-                    speed = Math.Round(p2, 0);
-                    leftse = UtilTool.ConvertByteToMB(length - uploaded) / speed;
+                    speed = Math.Round(p2, 2);
+                    leftse = UtilTool.ConvertByteToMB(length - uploaded) / p2;
                     leftse = Math.Round(leftse, 0);
 
                     if (UploadFile.Deleted)
@@ -1661,7 +1662,7 @@ namespace SelreTo
             datasockerargs.UserToken = DataSocket;
             datasockerargs.RemoteEndPoint = endPoint;
             datasockerargs.Completed += new EventHandler<SocketAsyncEventArgs>(datasocket_Completed);
-            DataSocket.ConnectAsync(datasockerargs);
+            if (!DataSocket.ConnectAsync(datasockerargs)) ThreadPool.QueueUserWorkItem(s => datasocket_Completed(DataSocket, datasockerargs));
         }
 
         private void datasocket_Completed(object sender, SocketAsyncEventArgs e)
@@ -1739,7 +1740,8 @@ namespace SelreTo
             bConnected = false;
         }
 
-        private string ReadLine()
+        //i为没有读到数据时已重试的次数
+        private string ReadLine(int i = 0)
         {
             int iBytes = 0;
 
@@ -1753,12 +1755,10 @@ namespace SelreTo
                 }
             }
 
-            int i = 0;
             if (iBytes == 0 && i < 3)
             {
                 System.Threading.Thread.Sleep(2000);
-                ReadLine();
-                i++;
+                ReadLine(i + 1);
             }
 
             return ParseStrMsg();

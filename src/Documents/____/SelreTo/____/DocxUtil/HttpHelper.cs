@@ -8,22 +8,32 @@ namespace SelreTo
         public void ChangeProtectStatu(string filepath, string DownloadPermission)
         {
             dynamic obj = null;
-            dynamic word = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
-            string wordver = word.Version;
-            string wordusrname = word.UserName;
-            m_CreateTimeLogTxt("word版本为:" + wordver + "!!=" + word.Caption + "__当前用户名为：" + wordusrname);
-            obj = word.Documents.Open(filepath);
-            if (word.Version != "11.0")
+            dynamic word = null;
+            try
             {
-                // 3 = wdPrintView
-                word.ActiveWindow.View.Type = 3;
+                word = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
             }
-            PageUnmAndWaterMark(co, word);
+            catch (Exception ex)
+            {
+                //word无法启动时不改状态，仍触发完成事件
+                m_CreateTimeLogTxt("启动word报错=" + ex.Message);
+            }
             if (word != null)
             {
                 word.NormalTemplate.Saved = true;
                 try
                 {
+                    //打开文档、加页码水印出错时也在finally中关闭文档和word
+                    string wordver = word.Version;
+                    string wordusrname = word.UserName;
+                    m_CreateTimeLogTxt("word版本为:" + wordver + "!!=" + word.Caption + "__当前用户名为：" + wordusrname);
+                    obj = word.Documents.Open(filepath);
+                    if (word.Version != "11.0")
+                    {
+                        // 3 = wdPrintView
+                        word.ActiveWindow.View.Type = 3;
+                    }
+                    PageUnmAndWaterMark(co, word);
                     // -1 = wdNoProtection
                     if (obj.ProtectionType != -1)
                     {
@@ -106,6 +116,10 @@ namespace SelreTo
                         DownloadComplete(this, null);
                     }
                 }
+            }
+            else if (DownloadComplete != null)
+            {
+                DownloadComplete(this, null);
             }
         }
     }

@@ -179,8 +179,7 @@ namespace SelreTo.Tests
             int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             Task.Run(() => listener.AcceptTcpClient().Close());
             Task connect = Task.Run(() => new FTPClient("127.0.0.1", "ftptest", "ftppass", null, port).Connect());
-            Assert.True(((IAsyncResult)connect).AsyncWaitHandle.WaitOne(30000));
-            Assert.True(connect.IsFaulted);
+            Assert.Throws<AggregateException>(() => connect.Wait(30000));
             listener.Stop();
         }
 

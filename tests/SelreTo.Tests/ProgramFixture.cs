@@ -109,7 +109,7 @@ namespace SelreTo.Tests
             ClickOk();
         }
 
-        // 打开对话框里进入文件夹，按住Ctrl点选前两个文件，回车
+        // 打开对话框里进入文件夹，点选第一个文件，按住Shift按下箭头加选第二个，回车
         public void ChooseTwoFiles(string folder)
         {
             string id = WaitWindow("Open");
@@ -119,7 +119,13 @@ namespace SelreTo.Tests
             Xdo("key Return");
             Thread.Sleep(1000);
             Xdo("mousemove --window " + id + " 138 46 click 1");
-            Xdo("keydown ctrl mousemove --window " + id + " 138 64 click 1 keyup ctrl");
+            Thread.Sleep(300);
+            // Shift分开按下和松开，mono才认出是加选
+            Xdo("keydown shift");
+            Thread.Sleep(200);
+            Xdo("key Down");
+            Thread.Sleep(200);
+            Xdo("keyup shift");
             Thread.Sleep(300);
             Xdo("key Return");
         }

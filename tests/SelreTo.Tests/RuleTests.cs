@@ -70,15 +70,11 @@ namespace SelreTo.Tests
             dc.Add(new HttpDownloadFile(p.BaseHost + "/db.nsf/0/" + doc + "/$file/UA.txt", File.Create(good), co) { SavePath = good });
             string missing = Path.Combine(co.temp_dir, "missing.txt");
             dc.Add(new HttpDownloadFile(p.BaseHost + "/db.nsf/0/NODOC/$file/X.txt", File.Create(missing), co) { SavePath = missing });
-            // 没有base_host的相对地址建不成请求
-            string relative = Path.Combine(co.temp_dir, "relative.txt");
-            dc.Add(new HttpDownloadFile("db.nsf/0/NODOC/$file/Y.txt", File.Create(relative), co) { SavePath = relative });
             int finished = 0, missingDone = 0;
             dc.AllFilesFinished += (s, e) => Interlocked.Increment(ref finished);
             dc[1].DownloadComplete += (s, e) => Interlocked.Increment(ref missingDone);
 
             dc.StartDownload("DomAuthSessId=ABC");
-            p.ClickOk();
             p.ClickOk();
             for (int i = 0; i < 50 && finished == 0; i++) Thread.Sleep(100);
             Thread.Sleep(500);
@@ -86,7 +82,18 @@ namespace SelreTo.Tests
             Assert.Equal(1, finished);
             Assert.Equal(1, missingDone);
             Assert.Equal("good", File.ReadAllText(good));
-            Assert.False(File.Exists(missing) || File.Exists(relative));
+            Assert.False(File.Exists(missing));
+
+            // 没有base_host的相对地址建不成请求：同样提示、删除并完成一次
+            string relative = Path.Combine(co.temp_dir, "relative.txt");
+            var rel = new HttpDownloadFile("db.nsf/0/NODOC/$file/Y.txt", File.Create(relative), co) { SavePath = relative };
+            int relativeDone = 0;
+            rel.DownloadComplete += (s, e) => Interlocked.Increment(ref relativeDone);
+            rel.StartDownload("DomAuthSessId=ABC");
+            Assert.True(p.ClickOk());
+            for (int i = 0; i < 50 && relativeDone == 0; i++) Thread.Sleep(100);
+            Assert.Equal(1, relativeDone);
+            Assert.False(File.Exists(relative));
         }
     }
 }

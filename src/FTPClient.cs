@@ -23,9 +23,9 @@ namespace SelreTo
         private long RemoteFileSize;
 
         private string strRemoteHost;
-        private int strRemotePort;
+        private int iRemotePort;
 
-        public ControlObject Mp { get; set; }
+        public ControlObject co { get; set; }
 
         private int SocketTimeOut = 10000;
         private byte[] receivebys = new byte[2048];
@@ -54,31 +54,31 @@ namespace SelreTo
         {
         }
 
-        public FTPClient(string remoteHost, string remotePath, string remoteUser, string remotePass, int remotePort, ControlObject mp, FtpFile file)
+        public FTPClient(string remoteHost, string remotePath, string remoteUser, string remotePass, int remotePort, ControlObject co, FtpFile file)
         {
             strRemoteHost = remoteHost;
             strRemotePath = remotePath;
             strRemoteUser = remoteUser;
             strRemotePass = remotePass;
-            strRemotePort = remotePort;
+            iRemotePort = remotePort;
 
             UploadFile = file;
 
             bConnected = false;
 
-            Mp = mp;
+            this.co = co;
         }
 
-        public FTPClient(string remoteHost, string remoteUser, string remotePass, ControlObject mp, int remotePort)
+        public FTPClient(string remoteHost, string remoteUser, string remotePass, ControlObject co, int remotePort)
         {
             strRemoteHost = remoteHost;
             strRemoteUser = remoteUser;
             strRemotePass = remotePass;
-            strRemotePort = remotePort;
+            iRemotePort = remotePort;
 
             bConnected = false;
 
-            Mp = mp;
+            this.co = co;
         }
 
         //Start file transfer mission
@@ -86,7 +86,7 @@ namespace SelreTo
         {
             try
             {
-                endPoint = new DnsEndPoint(strRemoteHost, strRemotePort);
+                endPoint = new DnsEndPoint(strRemoteHost, iRemotePort);
                 MainSocket = new Socket(AddressFamily.InterNetwork,
                                                   SocketType.Stream,
                                                   ProtocolType.Tcp);
@@ -473,11 +473,11 @@ namespace SelreTo
         {
             get
             {
-                return strRemotePort;
+                return iRemotePort;
             }
             set
             {
-                strRemotePort = value;
+                iRemotePort = value;
             }
         }
 
@@ -557,7 +557,7 @@ namespace SelreTo
 
         public void Connect()
         {
-            socketControl = new SocketClient(RemoteHost, strRemotePort);
+            socketControl = new SocketClient(RemoteHost, iRemotePort);
             System.Threading.Thread.Sleep(500);
             try
             {

@@ -48,7 +48,7 @@ namespace SelreTo
                 co._downloadfiles = new DownloadCollection { co = co };
                 initFileinfo(ref co);
                 activeco = co;
-                ct = co;
+                ftpco = co;
                 //param按线程保存，操作线程使用本次请求的参数
                 Thread t = new Thread(() => { param = nvc; RunAction(path, co); });
                 t.SetApartmentState(ApartmentState.STA);

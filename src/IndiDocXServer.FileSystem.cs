@@ -198,7 +198,7 @@ namespace SelreTo
                 return false;
             else if (s.Length < 50)
                 return false;
-            else if (s.Any(c => !h.Contains(c)))
+            else if (s.Any(c => !base64chars.Contains(c)))
                 return false;
             else
             {

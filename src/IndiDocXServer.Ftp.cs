@@ -123,27 +123,27 @@ namespace SelreTo
             try
             {
                 GC.Collect();
-                ff = null;
+                downloadftpfile = null;
                 foreach (FtpFile file in filelist)
                 {
                     if (filepos == file.Md5Code)
-                        ff = file;
+                        downloadftpfile = file;
                 }
-                if (ff == null)
-                    ff = filelist[Convert.ToInt32(filepos)];
-                if (ff != null && (!ff.Downloading))
+                if (downloadftpfile == null)
+                    downloadftpfile = filelist[Convert.ToInt32(filepos)];
+                if (downloadftpfile != null && (!downloadftpfile.Downloading))
                 {
                     SaveFileDialog saveFileDialog = new SaveFileDialog();
-                    string extension = Path.GetExtension(ff.SourceFileName);
-                    saveFileDialog.FileName = ff.SourceFileName;
+                    string extension = Path.GetExtension(downloadftpfile.SourceFileName);
+                    saveFileDialog.FileName = downloadftpfile.SourceFileName;
                     saveFileDialog.Filter = "下载文件(*" + extension + ")|*" + extension;
                     if (saveFileDialog.ShowDialog(ForegroundWindow.Instance) == DialogResult.OK)
                     {
                         UpdateFTPFile(filelist, co);
                         closeSeletProcess(co, "", "");
-                        ff.Downloading = true;
+                        downloadftpfile.Downloading = true;
                         DownloadDelegate dd = new DownloadDelegate();
-                        dd.DownloadFile = ff;
+                        dd.DownloadFile = downloadftpfile;
                         dd.LocalStream = saveFileDialog.OpenFile();
                         dd.Start += dd_Start;
                         System.Threading.Thread t = new System.Threading.Thread(dd.StartDownload);
@@ -258,13 +258,13 @@ namespace SelreTo
                     file.SID = ftpServer.SID;
                     if (ftpServer.Port == 22)
                     {
-                        SFTPHelper.SFTPOperation sftp = new SFTPHelper.SFTPOperation(ftpServer.Server, ftpServer.Port.ToString(), ftpServer.UserName, ftpServer.Password, ftpServer.Directory, ct, file);
+                        SFTPHelper.SFTPOperation sftp = new SFTPHelper.SFTPOperation(ftpServer.Server, ftpServer.Port.ToString(), ftpServer.UserName, ftpServer.Password, ftpServer.Directory, ftpco, file);
                         file.sfc = sftp;
                         sftp.UploadSingleFile(file.FilePath, file.NewFileName);
                     }
                     else
                     {
-                        FTPClient fc = new FTPClient(ftpServer.Server, ftpServer.Directory, ftpServer.UserName, ftpServer.Password, ftpServer.Port, ct, file);
+                        FTPClient fc = new FTPClient(ftpServer.Server, ftpServer.Directory, ftpServer.UserName, ftpServer.Password, ftpServer.Port, ftpco, file);
                         file.fc = fc;
                         double localsize = file.UploadPercent;
                         if (localsize > 0)

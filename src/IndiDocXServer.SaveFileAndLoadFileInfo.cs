@@ -206,7 +206,7 @@ namespace SelreTo
                     FileInfoXML = FileInfoXML.Replace("</FileServerUrl>", "]]></FileServerUrl>");
 
                     IndiFileInfo mFileInfo = new IndiFileInfo();
-                    mFileInfo.MainDocUnid = FileInfoXML.Substring(46, SWP_FRAMECHANGED);
+                    mFileInfo.MainDocUnid = FileInfoXML.Substring(46, MainDocUnidLength);
                     mFileInfo.Unid = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_UNID);
                     mFileInfo.OldUnid = parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_OLDUNID);
                     mFileInfo.FileName = System.Web.HttpUtility.HtmlDecode(parseValueXml(FileInfoXML, IndiFileInfo.gc_STRFILEINFOTAG_NAME));

@@ -13,15 +13,15 @@ namespace SelreTo
 {
     public partial class IndiDocXServer : Form
     {
-        //SWP_FRAMECHANGED的值32同时是主文档UNID的长度
-        public const int SWP_FRAMECHANGED = 0x0020;
+        //主文档UNID的长度
+        public const int MainDocUnidLength = 32;
 
         //每个请求线程各自的页面参数
         [ThreadStatic]
         public static NameValueCollection param;
         public static string Referer;
         public static ControlObject activeco;
-        public static ControlObject ct;
+        public static ControlObject ftpco;
         public static string addoredit;
         public static bool CanUpload = true;
         public static string FilesStatus;
@@ -31,14 +31,14 @@ namespace SelreTo
         public static string iniPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update.ini");
         public static FtpFileCollection filelist = new FtpFileCollection();
         public static List<FtpServer> uploadservers = new List<FtpServer>();
-        public static FtpFile ff;
+        public static FtpFile downloadftpfile;
         public static long minsizemb = 0;
         public static long maxsizemb = 2048;
         public static long minsizebyte = 0;
         public static long maxsizebyte = 2048L * 1024 * 1024;
         public static string Md5CheckUrl;
         //base64字符表
-        public static string h = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/=";
+        public static string base64chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/=";
         //页面控件集合，按sid区分
         public static ControlObjectCollection controls = new ControlObjectCollection();
 

@@ -41,7 +41,7 @@ namespace SelreTo
 
             private FtpFile UploadFile { get; set; }
             private string Dir { get; set; }
-            public ControlObject Mp { get; set; }
+            public ControlObject co { get; set; }
             /// <summary>
             /// SFTP操作类构造函数
             /// </summary>
@@ -54,11 +54,11 @@ namespace SelreTo
                 this.sftp = new SftpClient(ip, int.Parse(port), user, pwd);
             }
 
-            public SFTPOperation(string ip, string port, string user, string pwd, string dir, ControlObject mp, FtpFile file)
+            public SFTPOperation(string ip, string port, string user, string pwd, string dir, ControlObject co, FtpFile file)
             {
                 this.sftp = new SftpClient(ip, int.Parse(port), user, pwd);
                 this.Dir = dir;
-                this.Mp = mp;
+                this.co = co;
                 UploadFile = file;
             }
 

@@ -116,7 +116,7 @@ namespace SelreTo.Tests
                 WaitFor(() => File.Exists(target) && new FileInfo(target).Length == 150000);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(UploadDir, md5 + ".bin")), File.ReadAllBytes(target));
                 // 速度按下载开始以来的时间计算
-                Assert.InRange(IndiDocXServer.ff.DownloadSpeed, 0.01, 1000);
+                Assert.InRange(IndiDocXServer.downloadftpfile.DownloadSpeed, 0.01, 1000);
             }
         }
 

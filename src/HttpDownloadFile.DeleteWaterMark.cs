@@ -13,8 +13,6 @@ using System.Windows.Forms;
 
 namespace SelreTo
 {
-    /* OBJECT CLASS START**********/
-
     public partial class HttpDownloadFile 
     {
         

@@ -4,13 +4,13 @@ namespace SelreTo
 {
     public partial class HttpDownloadFile
     {
-        private static void UnprotectWord(object word, string psw)
+        private static void UnprotectWord(dynamic word, string psw)
         {
-            dynamic doc           = ((dynamic)word).ActiveDocument;
+            dynamic doc           = word.ActiveDocument;
 
             try
             {
-                dynamic wdActiveWindow = ((dynamic)word).ActiveWindow;
+                dynamic wdActiveWindow = word.ActiveWindow;
 
                 wdActiveWindow.View.Type = 3;        //wdPrintView
                 int iOpt              = doc.ProtectionType;
@@ -28,7 +28,7 @@ namespace SelreTo
                 }
                 catch (Exception e)
                 {
-                    ((dynamic)word).Visible = true;
+                    word.Visible = true;
                     throw e;
                 }
             }

@@ -131,13 +131,13 @@ namespace SelreTo
         //选择文件时定位焦点到选择窗口
         private static void positionOpenDialog()
         {
-            int num = 0;
+            int tries = 0;
             IntPtr ptr = new IntPtr(0);
             m_CreateDebugLogTxt("开始查找打开的窗口", true);
             ptr = FindWindowByCaption(ptr, "打开");
             while (ptr == new IntPtr(0))
             {
-                if ((++num) > 200) return;
+                if ((++tries) > 200) return;
                 Thread.Sleep(10);
                 ptr = FindWindowByCaption(ptr, "打开");
             }

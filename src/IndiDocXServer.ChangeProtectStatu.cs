@@ -20,7 +20,7 @@ namespace SelreTo
 			dynamic obj = null;
 			dynamic wApp = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
 
-			IndiDocXServer.m_CreateDebugLogTxt(" 修改保护状态 word版本为:" + (string)wApp.Version + "!!=" + wApp.Caption + "__当前用户名为：" + (string)wApp.UserName);
+			IndiDocXServer.m_CreateDebugLogTxt(" 修改保护状态 word版本为:" + wApp.Version + "!!=" + wApp.Caption + "__当前用户名为：" + wApp.UserName);
 
 			obj = wApp.Documents.Open(filepath);
 
@@ -61,8 +61,7 @@ namespace SelreTo
 							obj.ShowRevisions = true;
                             break;
 						case "window":
-							var type = (obj.ProtectionType);
-							if(type != 2)
+							if(obj.ProtectionType != 2)
 								obj.Protect(2, false, "<document-protection-password>");
 							break;
 						case "true":

@@ -31,8 +31,6 @@ namespace SelreTo
         {
             try
             {
-                #region 3rd Option
-
                 word.ActiveWindow.ActivePane.View.SeekView = 9;//WdSeekView.wdSeekCurrentPageHeader;
                 word.Selection.HeaderFooter.Shapes.SelectAll();
                 word.Selection.Delete();
@@ -41,8 +39,6 @@ namespace SelreTo
                 word.Selection.Borders(-2/*wdBorderLeft*/).LineStyle = 0/*wdLineStyleNone*/;
                 word.Selection.Borders(-3/*wdBorderBottom*/).LineStyle = 0/*wdLineStyleNone*/;
                 word.Selection.Borders(-4/*wdBorderRight*/).LineStyle = 0/*wdLineStyleNone*/;
-
-                #endregion
             }
             catch (Exception)
             {

@@ -11,53 +11,51 @@ namespace SelreTo
     {
         static object CreateWordObject(ControlObject co)
         {
-            dynamic oMissingOut = null;
-            object oMissing = System.Reflection.Missing.Value;
+            dynamic word = null;
             try
             {
-                //当oMissingOut==null时，启动word进行引擎服务初始化
-                if (oMissingOut == null)
+                //当word==null时，启动word进行引擎服务初始化
+                if (word == null)
                 {
                     m_CreateTimeLogTxt("开始启动word进程", true);
                     //启动word进程.
-                    oMissingOut = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
+                    word = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
                     //获取当前word的实例化环境信息并输出到LOG
-                    string word_Version = oMissingOut.Version;
-                    string user_Name = oMissingOut.UserName;
+                    string word_Version = word.Version;
+                    string user_Name = word.UserName;
                     try
                     {
                         //预设非阅读视图
-                        oMissingOut.Options.AllowReadingMode = false;
+                        word.Options.AllowReadingMode = false;
                     } catch { m_CreateTimeLogTxt("设置非阅读视图", true); }
-                    m_CreateTimeLogTxt("启动的word版本为:" + word_Version + "!!=" + oMissingOut.Caption + "__当前用户名为：" + user_Name);
+                    m_CreateTimeLogTxt("启动的word版本为:" + word_Version + "!!=" + word.Caption + "__当前用户名为：" + user_Name);
                 }
             }
             catch
             {
                 MessageBox.Show(ForegroundWindow.Instance, "检测到当前机器Office环境已损坏！操作无法继续！请卸载后安装正版Office！");
             }
-            return oMissingOut;
+            return word;
         }
         //预启动
         static object CreateWordObject()
         {
-            dynamic oMissingOut = null;
-            object oMissing = System.Reflection.Missing.Value;
+            dynamic word = null;
             try
             {
-                //当oMissingOut==null时，启动word进行引擎服务初始化
-                if (oMissingOut == null)
+                //当word==null时，启动word进行引擎服务初始化
+                if (word == null)
                 {
                     m_CreateTimeLogTxt("开始预启动word进程", true);
                     //启动word进程.
-                    oMissingOut = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
+                    word = Activator.CreateInstance(Type.GetTypeFromProgID("Word.Application"));
                     //获取当前word的实例化环境信息
-                    string word_Version = oMissingOut.Version;
-                    string user_Name = oMissingOut.UserName;
+                    string word_Version = word.Version;
+                    string user_Name = word.UserName;
                     try
                     {
                         //预设非阅读视图
-                        oMissingOut.Options.AllowReadingMode = false;
+                        word.Options.AllowReadingMode = false;
                     }
                     catch { m_CreateTimeLogTxt("设置非阅读视图", true); }
                     m_CreateTimeLogTxt("结束预启动word进程", true);
@@ -67,7 +65,7 @@ namespace SelreTo
             {
                 m_CreateDebugLogTxt("检测到当前机器Office环境已损坏！操作无法继续！请卸载后安装正版Office！=" + EX.Message + EX.Source + EX.StackTrace, true);
             }
-            return oMissingOut;
+            return word;
         }
     }
 }

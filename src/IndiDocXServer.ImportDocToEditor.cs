@@ -36,7 +36,7 @@ namespace SelreTo
                 }
                 else
                 {
-                    string word = System.Windows.Forms.Clipboard.GetText();
+                    string clipboardtext = System.Windows.Forms.Clipboard.GetText();
                     co.savepath = co.temp_dir + "\\副本文档.doc";
                     if (File.Exists(co.savepath)) File.Delete(co.savepath);
                     wordApp = CreateWordObject(co);

@@ -27,15 +27,15 @@ namespace SelreTo
             m_CreateDebugLogTxt("开始检测是否存在（安正通 点聚）电子印章",true);
             bool blnIsCheck = false;
             //尝试通过代码调用 检测文档印章头部信息
-            var MatchCount = word.ActiveDocument.Shapes;
-            int MatchCount2 = MatchCount.count;
-            for (int i = 1; i <= MatchCount2; ++i)
+            var shapes = word.ActiveDocument.Shapes;
+            int shapeCount = shapes.count;
+            for (int i = 1; i <= shapeCount; ++i)
             {
                 string pk = word.ActiveDocument.Shapes[i].name;
                 if (pk.Length > 6)
                 {//判断对象名称长度
-                    var MatchCount3 = word.ActiveDocument.Shapes[i].OLEFormat;
-                    if (MatchCount3 != null)
+                    var oleFormat = word.ActiveDocument.Shapes[i].OLEFormat;
+                    if (oleFormat != null)
                     {
                         //读取印章类型                           
                         string sprgid = word.ActiveDocument.Shapes[i].OLEFormat.ClassType;

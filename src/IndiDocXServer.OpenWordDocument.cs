@@ -8,16 +8,16 @@ namespace SelreTo
     {
         private static object OpenWordDocument(string filepath, dynamic word)
         {
-            dynamic a = null;
+            dynamic doc = null;
             try
             {
                 m_CreateTimeLogTxt("打开文档路径为：" + filepath, true);
-                a = word.Documents.Open(filepath);
+                doc = word.Documents.Open(filepath);
                 if (word.Version != "11.0")
                 {
                     word.ActiveWindow.View.Type = 3;
                 }
-                if (a.ProtectionType < 2)
+                if (doc.ProtectionType < 2)
                 {
                     word.ActiveWindow.View.ShowFormatChanges = false;
                 }
@@ -26,7 +26,7 @@ namespace SelreTo
             {
                 m_CreateDebugLogTxt("OpenWordDocument:" + ex.Message, true);
             }
-            return a;
+            return doc;
         }
 
         //解除保护

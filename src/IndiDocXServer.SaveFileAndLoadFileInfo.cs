@@ -60,7 +60,7 @@ namespace SelreTo
                 {
                     if (excelApplication != null)
                     {
-                        ((dynamic)excelApplication).Quit();
+                        excelApplication.Quit();
                         excelApplication = null;
                     }
                     GC.Collect();
@@ -155,8 +155,8 @@ namespace SelreTo
             filename = filename.Replace("\\", "\\\\");
             string _json = JsonHepler.StrinToJson(filename, "fileinfo");
 
-            var mdataJ = System.Text.Encoding.Default.GetBytes(co.Callback + "(" + _json + ")");
-            _json = System.Text.Encoding.Default.GetString(mdataJ, 0, mdataJ.Length);
+            var bytes = System.Text.Encoding.Default.GetBytes(co.Callback + "(" + _json + ")");
+            _json = System.Text.Encoding.Default.GetString(bytes, 0, bytes.Length);
             if (co.sslsession != null)
                 co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(_json));
             else if (co.httpsession != null)

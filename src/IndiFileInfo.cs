@@ -688,9 +688,9 @@ namespace SelreTo
 
                     int start = str.IndexOf(startTag);
                     int nameStart = str.IndexOf(filenameStart, start);
-                    int nemaStart = nameStart + filenameStart.Length;
-                    int nemaEnd = str.IndexOf("\"", nemaStart);
-                    inputfileid = str.Substring(nemaStart, nemaEnd - nemaStart);
+                    int idStart = nameStart + filenameStart.Length;
+                    int idEnd = str.IndexOf("\"", idStart);
+                    inputfileid = str.Substring(idStart, idEnd - idStart);
 
                     MsMultiPartForm mp = new MsMultiPartForm(UploadUrl, Action, co.encode);
                     mp.AddFormField("querystring", querystring);

@@ -866,21 +866,21 @@ namespace SelreTo
 
                 totaldown += e.BytesTransferred;
                 LocalStream.Write(e.Buffer, e.Offset, e.BytesTransferred);
-                p1 = totaldown / length * 100;
+                exactpercent = totaldown / length * 100;
 
-                if (p1 - oldpp > 1 || p1 == 100)
+                if (exactpercent - lastpercent > 1 || exactpercent == 100)
                 {
-                    pp = Math.Round(p1, 0);
-                    d3 = System.DateTime.Now.Subtract(start);
-                    se = d3.TotalSeconds;
-                    p2 = UtilTool.ConvertByteToMB(totaldown) / se;
-                    speed = Math.Round(p2, 2);
-                    leftse = UtilTool.ConvertByteToMB(length - totaldown) / p2;
-                    leftse = Math.Round(leftse, 0);
-                    UploadFile.DownloadPercent = pp;
+                    percent = Math.Round(exactpercent, 0);
+                    elapsed = System.DateTime.Now.Subtract(start);
+                    seconds = elapsed.TotalSeconds;
+                    exactspeed = UtilTool.ConvertByteToMB(totaldown) / seconds;
+                    speed = Math.Round(exactspeed, 2);
+                    lefttime = UtilTool.ConvertByteToMB(length - totaldown) / exactspeed;
+                    lefttime = Math.Round(lefttime, 0);
+                    UploadFile.DownloadPercent = percent;
                     UploadFile.DownloadSpeed = speed;
-                    UploadFile.DownloadLeftTime = leftse;
-                    oldpp = p1;
+                    UploadFile.DownloadLeftTime = lefttime;
+                    lastpercent = exactpercent;
                 }
 
                 if (totaldown == length)
@@ -905,22 +905,22 @@ namespace SelreTo
         private void GetFileAsy()
         {
             length = RemoteFileSize;
-            oldpp = 0;
-            pp = 0;
-            p1 = 0;
-            t1 = length / 1024 / 1024;
-            totalMb = Math.Round(t1, 3);
+            lastpercent = 0;
+            percent = 0;
+            exactpercent = 0;
+            lengthmb = length / 1024 / 1024;
+            totalMb = Math.Round(lengthmb, 3);
             speed = 0;
-            leftse = 0;
+            lefttime = 0;
             start = System.DateTime.Now;
-            p2 = 0;
-            se = 0;
+            exactspeed = 0;
+            seconds = 0;
 
             doDownloadFile();
         }
 
-        double se;
-        TimeSpan d3;
+        double seconds;
+        TimeSpan elapsed;
 
         public void GetFile(string strRemoteFileName, Stream output)
         {
@@ -946,15 +946,15 @@ namespace SelreTo
 
             double receivedBytes = 0;
             double percent = 0;
-            double p11 = 0;
-            double p22 = 0;//percent
-            double t = size / 1024 / 1024;
-            double totalMb = Math.Round(t, 3);
+            double exactpercent = 0;
+            double lastpercent = 0;//percent
+            double lengthmb = size / 1024 / 1024;
+            double totalMb = Math.Round(lengthmb, 3);
             double speed = 0;//speed
-            double leftse = 0;
+            double lefttime = 0;
             System.DateTime start = System.DateTime.Now;
-            double se = 0;//second
-            double speed2 = 0;//speed
+            double seconds = 0;//second
+            double exactspeed = 0;//speed
 
             while (true)
             {
@@ -963,22 +963,22 @@ namespace SelreTo
                 output.Write(datas, 0, iBytes);
 
                 receivedBytes += iBytes;
-                p11 = receivedBytes / size * 100;
+                exactpercent = receivedBytes / size * 100;
 
-                if (p11 - p22 > 1 || p11 == 100)
+                if (exactpercent - lastpercent > 1 || exactpercent == 100)
                 {
-                    percent = UtilTool.CreatePercent(p11);
-                    TimeSpan d3 = System.DateTime.Now.Subtract(start);
-                    se = d3.TotalSeconds;
-                    speed2 = UtilTool.ConvertByteToMB(receivedBytes) / se;
-                    speed = UtilTool.CreatePercent(speed2);
-                    leftse = UtilTool.ConvertByteToMB(size - receivedBytes) / speed;
-                    leftse = Math.Round(leftse, 0);
+                    percent = UtilTool.CreatePercent(exactpercent);
+                    TimeSpan elapsed = System.DateTime.Now.Subtract(start);
+                    seconds = elapsed.TotalSeconds;
+                    exactspeed = UtilTool.ConvertByteToMB(receivedBytes) / seconds;
+                    speed = UtilTool.CreatePercent(exactspeed);
+                    lefttime = UtilTool.ConvertByteToMB(size - receivedBytes) / speed;
+                    lefttime = Math.Round(lefttime, 0);
 
                     UploadFile.DownloadPercent = percent;
                     UploadFile.DownloadSpeed = speed;
-                    UploadFile.DownloadLeftTime = leftse;
-                    p22 = p11;
+                    UploadFile.DownloadLeftTime = lefttime;
+                    lastpercent = exactpercent;
 
                 }
 
@@ -1136,15 +1136,15 @@ namespace SelreTo
 
             iBytes = 0;
 
-            oldpp = 0;
-            pp = 0;
-            p1 = 0;
-            t1 = length / 1024 / 1024;
-            totalMb = Math.Round(t1, 3);
+            lastpercent = 0;
+            percent = 0;
+            exactpercent = 0;
+            lengthmb = length / 1024 / 1024;
+            totalMb = Math.Round(lengthmb, 3);
             speed = 0;
-            leftse = 0;
+            lefttime = 0;
             start = System.DateTime.Now;
-            p2 = 0;
+            exactspeed = 0;
             doUploadFile();
         }
 
@@ -1176,15 +1176,15 @@ namespace SelreTo
             length = uploadStream.Length;
 
 
-            oldpp = 0;
-            pp = 0;
-            p1 = 0;
-            t1 = length / 1024 / 1024;
-            totalMb = Math.Round(t1, 3);
+            lastpercent = 0;
+            percent = 0;
+            exactpercent = 0;
+            lengthmb = length / 1024 / 1024;
+            totalMb = Math.Round(lengthmb, 3);
             speed = 0;
-            leftse = 0;
+            lefttime = 0;
             start = System.DateTime.Now;
-            p2 = 0;
+            exactspeed = 0;
             doUploadFile();
         }
 
@@ -1195,16 +1195,16 @@ namespace SelreTo
 
         //进度条相关参数
         private long length;
-        private double oldpp;
-        private double pp;
-        private double p1;
+        private double lastpercent;
+        private double percent;
+        private double exactpercent;
 
-        private double t1;
+        private double lengthmb;
         private double totalMb;
         private double speed;
-        private double leftse;
+        private double lefttime;
         private DateTime start;
-        private double p2;
+        private double exactspeed;
 
 
         private void senddata_Completed(object sender, SocketAsyncEventArgs e)
@@ -1249,17 +1249,17 @@ namespace SelreTo
             {
                 file_args.Completed -= new EventHandler<SocketAsyncEventArgs>(senddata_Completed);
                 uploaded += iBytes;
-                p1 = uploaded / length * 100;
+                exactpercent = uploaded / length * 100;
 
-                if (p1 - oldpp > 1 || p1 == 100)
+                if (exactpercent - lastpercent > 1 || exactpercent == 100)
                 {
-                    pp = Math.Round(p1, 0);
-                    TimeSpan d3 = System.DateTime.Now.Subtract(start);
-                    double second = d3.TotalSeconds;
-                    p2 = UtilTool.ConvertByteToMB(uploaded) / second;
-                    speed = Math.Round(p2, 2);
-                    leftse = UtilTool.ConvertByteToMB(length - uploaded) / p2;
-                    leftse = Math.Round(leftse, 0);
+                    percent = Math.Round(exactpercent, 0);
+                    TimeSpan elapsed = System.DateTime.Now.Subtract(start);
+                    double second = elapsed.TotalSeconds;
+                    exactspeed = UtilTool.ConvertByteToMB(uploaded) / second;
+                    speed = Math.Round(exactspeed, 2);
+                    lefttime = UtilTool.ConvertByteToMB(length - uploaded) / exactspeed;
+                    lefttime = Math.Round(lefttime, 0);
 
                     if (UploadFile.Deleted)
                     {
@@ -1282,11 +1282,11 @@ namespace SelreTo
 
                     if (UploadFile != null)
                     {
-                        UploadFile.UploadPercent = pp;
+                        UploadFile.UploadPercent = percent;
                         UploadFile.Speed = speed;
-                        UploadFile.LeftTime = leftse;
+                        UploadFile.LeftTime = lefttime;
                     }
-                    oldpp = p1;
+                    lastpercent = exactpercent;
                 }
 
 
@@ -1315,32 +1315,32 @@ namespace SelreTo
             double uploaded = 0;
             double percent = 0;
             long length = input.Length;
-            double p1 = 0;
-            double p2 = 0;
-            double t = length / 1024 / 1024;
-            double totalMb = Math.Round(t, 3);
+            double exactpercent = 0;
+            double lastpercent = 0;
+            double lengthmb = length / 1024 / 1024;
+            double totalMb = Math.Round(lengthmb, 3);
             double speed = 0;
-            double leftse = 0;
+            double lefttime = 0;
             DateTime start = System.DateTime.Now;
             double second = 0;
-            double p4 = 0;
+            double exactspeed = 0;
 
             while ((bytes = input.Read(buffer, 0, buffer.Length)) > 0)
             {
                 socketData.SendBytes(buffer, 0, bytes);
                 uploaded += bytes;
 
-                p1 = uploaded / length * 100;
+                exactpercent = uploaded / length * 100;
 
-                if (p1 - p2 > 1 || p1 == 100)
+                if (exactpercent - lastpercent > 1 || exactpercent == 100)
                 {
-                    percent = UtilTool.CreatePercent(p1);
-                    TimeSpan d3 = System.DateTime.Now.Subtract(start);
-                    second = d3.TotalSeconds;
-                    p4 = UtilTool.ConvertByteToMB(uploaded) / second;
-                    speed = UtilTool.CreatePercent(p4);
-                    leftse = UtilTool.ConvertByteToMB(length - uploaded) / speed;
-                    leftse = Math.Round(leftse, 0);
+                    percent = UtilTool.CreatePercent(exactpercent);
+                    TimeSpan elapsed = System.DateTime.Now.Subtract(start);
+                    second = elapsed.TotalSeconds;
+                    exactspeed = UtilTool.ConvertByteToMB(uploaded) / second;
+                    speed = UtilTool.CreatePercent(exactspeed);
+                    lefttime = UtilTool.ConvertByteToMB(length - uploaded) / speed;
+                    lefttime = Math.Round(lefttime, 0);
 
                     if (UploadFile.Deleted)
                     {
@@ -1348,7 +1348,7 @@ namespace SelreTo
                         break;
                     }
 
-                    p2 = p1;
+                    lastpercent = exactpercent;
 
                 }
             }

@@ -22,15 +22,15 @@ namespace SelreTo
             double uploaded = 0;//已上传文件大小
             long length;//文件总长度
 
-            double oldpp = 0;
-            double pp = 0;
-            double p1 = 0;
-            double t1 = 0;
+            double lastpercent = 0;
+            double percent = 0;
+            double exactpercent = 0;
+            double lengthmb = 0;
             double totalMb = 0;
             double speed = 0;
-            double leftse = 0;
+            double lefttime = 0;
             DateTime start = DateTime.Now;
-            double p2 = 0;
+            double exactspeed = 0;
             /// <summary>
             /// 获取SFTP连接状态
             /// </summary>
@@ -136,15 +136,15 @@ namespace SelreTo
                 uploaded = 0;//已上传文件大小
                 length = us.Length;//文件总长度
 
-                oldpp = 0;
-                pp = 0;
-                p1 = 0;
-                t1 = length / 1024 / 1024;
-                totalMb = Math.Round(t1, 3);
+                lastpercent = 0;
+                percent = 0;
+                exactpercent = 0;
+                lengthmb = length / 1024 / 1024;
+                totalMb = Math.Round(lengthmb, 3);
                 speed = 0;
-                leftse = 0;
+                lefttime = 0;
                 start = DateTime.Now;
-                p2 = 0;
+                exactspeed = 0;
             }
 
 
@@ -215,32 +215,32 @@ namespace SelreTo
 
                 //开始时间和上次进度用下载开始时的字段，不在每次回调时重置
                 double size = 0d;
-                double pp = 0d;
-                double p1 = 0d;
-                double t1 = length / 1024 / 1024;
-                double totalMb = Math.Round(t1, 3);
+                double percent = 0d;
+                double exactpercent = 0d;
+                double lengthmb = length / 1024 / 1024;
+                double totalMb = Math.Round(lengthmb, 3);
                 double speed = 0d;
-                double leftse = 0d;
-                double p2 = 0d;
-                double ss = 0d;
+                double lefttime = 0d;
+                double exactspeed = 0d;
+                double seconds = 0d;
 
                 size = s;
 
-                p1 = (double)size / length * 100;
-                if (p1 - oldpp > 1 || p1 == 100)
+                exactpercent = size / length * 100;
+                if (exactpercent - lastpercent > 1 || exactpercent == 100)
                 {
-                    pp = UtilTool.CreatePercent(p1);
+                    percent = UtilTool.CreatePercent(exactpercent);
                     TimeSpan ts = DateTime.Now.Subtract(start);
-                    ss = ts.TotalSeconds;
-                    p2 = UtilTool.ConvertByteToMB(size) / ss;
-                    speed = UtilTool.CreatePercent(p2);
-                    leftse = UtilTool.ConvertByteToMB((length - size)) / p2;
-                    leftse = Math.Round(leftse, 0);
-                    UploadFile.DownloadPercent = pp;
+                    seconds = ts.TotalSeconds;
+                    exactspeed = UtilTool.ConvertByteToMB(size) / seconds;
+                    speed = UtilTool.CreatePercent(exactspeed);
+                    lefttime = UtilTool.ConvertByteToMB((length - size)) / exactspeed;
+                    lefttime = Math.Round(lefttime, 0);
+                    UploadFile.DownloadPercent = percent;
                     UploadFile.DownloadSpeed = speed;
-                    UploadFile.DownloadLeftTime = leftse;
+                    UploadFile.DownloadLeftTime = lefttime;
 
-                    oldpp = p1;
+                    lastpercent = exactpercent;
                 }
                 if (size == length)
                 {
@@ -255,26 +255,26 @@ namespace SelreTo
             {
                 uploaded = Convert.ToDouble(s);
 
-                p1 = uploaded / length * 100;
-                if (p1 - oldpp > 1 || p1 == 100)
+                exactpercent = uploaded / length * 100;
+                if (exactpercent - lastpercent > 1 || exactpercent == 100)
                 {
-                    pp = Math.Round(p1, 0);
+                    percent = Math.Round(exactpercent, 0);
                     TimeSpan ts = DateTime.Now.Subtract(start);
-                    double ss = ts.TotalSeconds;
-                    p2 = UtilTool.ConvertByteToMB(uploaded) / ss;
+                    double seconds = ts.TotalSeconds;
+                    exactspeed = UtilTool.ConvertByteToMB(uploaded) / seconds;
                     //速度保留两位小数，剩余时间按未取整的速度计算
-                    speed = Math.Round(p2, 2);
-                    leftse = UtilTool.ConvertByteToMB((length - uploaded)) / p2;
-                    leftse = Math.Round(leftse, 0);
+                    speed = Math.Round(exactspeed, 2);
+                    lefttime = UtilTool.ConvertByteToMB((length - uploaded)) / exactspeed;
+                    lefttime = Math.Round(lefttime, 0);
                     if (UploadFile != null)
                     {
-                        UploadFile.UploadPercent = pp;
+                        UploadFile.UploadPercent = percent;
                         UploadFile.Speed = speed;
-                        UploadFile.LeftTime = leftse;
+                        UploadFile.LeftTime = lefttime;
                     }
-                    oldpp = p1;
+                    lastpercent = exactpercent;
                 }
-                if (pp == 100 && UploadFile != null)
+                if (percent == 100 && UploadFile != null)
                 {
                     UploadFile.FileState = 3;
                 }

@@ -176,17 +176,16 @@ namespace SelreTo
                 myrequest.KeepAlive = false;
                 myrequest.Proxy = HttpWebRequest.DefaultWebProxy;
                 CookieContainer objCookieCollection = new CookieContainer(); //加入cookies
-                string ControlCookies = Cookie;
-                string[] list1 = ControlCookies.Split(';');
-                foreach (string url1 in list1)
+                string[] cookiepairs = Cookie.Split(';');
+                foreach (string pair in cookiepairs)
                 {
-                    string[] list2 = url1.Split('=');
-                    if (list2.Length < 2)
+                    string[] nameandvalue = pair.Split('=');
+                    if (nameandvalue.Length < 2)
                         continue;
-                    string val = list2[1].Trim().ToString();
-                    if (list2.Length > 2)
-                        val = url1.Substring(list2[0].Length + 1, url1.Length - list2[0].Length - 1).Trim();
-                    System.Net.Cookie mycookie = new System.Net.Cookie(list2[0].Trim().ToString(), val.Replace(",", "%2C").Replace(" ", "+"));
+                    string val = nameandvalue[1].Trim();
+                    if (nameandvalue.Length > 2)
+                        val = pair.Substring(nameandvalue[0].Length + 1, pair.Length - nameandvalue[0].Length - 1).Trim();
+                    System.Net.Cookie mycookie = new System.Net.Cookie(nameandvalue[0].Trim(), val.Replace(",", "%2C").Replace(" ", "+"));
                     mycookie.Domain = new Uri(DownloadUrl).Host;
                     objCookieCollection.Add(mycookie);
                 }

@@ -64,13 +64,13 @@ namespace SelreTo
 
                         FileInfo fi = new FileInfo(htmlpath);
                         long size = fi.Length;
-                        FileStream fso = new FileStream(htmlpath,FileMode.Open);
+                        FileStream htmlstream = new FileStream(htmlpath,FileMode.Open);
                         byte[] contents = new byte[size];
-                        fso.Read(contents,0,(int) size);
+                        htmlstream.Read(contents,0,(int) size);
                         String result = Encoding.Default.GetString(contents,0,(int) size);
                         co.HTML = System.Web.HttpUtility.UrlDecode(result.Replace("+","%2B"));
-                        fso.Close();
-                        fso.Dispose();
+                        htmlstream.Close();
+                        htmlstream.Dispose();
                         if (uplaodpic) {
                             picpath = GetPicPath(result);
                             if (co._files == null)
@@ -79,13 +79,13 @@ namespace SelreTo
                             co.imgCount = picpath.Count;
                             var localImgdir = string.Empty;
                             if (co.imgCount == 0){
-                                string dt = JsonHepler.StrinToJson(base64Encode(co.HTML),"HTML");
-                                byte[] a = System.Text.Encoding.Default.GetBytes(co.Callback+"("+dt+")");
-                                dt = System.Text.Encoding.Default.GetString(a,0,a.Length);
+                                string json = JsonHepler.StrinToJson(base64Encode(co.HTML),"HTML");
+                                byte[] bytes = System.Text.Encoding.Default.GetBytes(co.Callback+"("+json+")");
+                                json = System.Text.Encoding.Default.GetString(bytes,0,bytes.Length);
                                 if (co.sslsession != null)
-                                    co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
+                                    co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(json));
                                 else if (co.httpsession != null)
-                                    co.httpsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
+                                    co.httpsession.SendResponseAsync(co.Response.MakeGetResponse(json));
                             }
                             else{
                                 co.EditorReadUrl = co.base_host+"/"+co.editoroperation["EditorDbPath"]+"/"+co.editoroperation["EditorDocForm"]+"?open";
@@ -93,17 +93,17 @@ namespace SelreTo
                                 co.EditorReadUpdUrl = co.base_host+"/"+co.editoroperation["EditorDbPath"]+"/0/"+co.UpinfoDocId+"?OpenDocument";
                                 co.uploadNo = 0;
                                 co._files.Clear();
-                                foreach (var a1 in picpath){
-                                    filepath = a1.Replace("/","\\");
+                                foreach (var pic in picpath){
+                                    filepath = pic.Replace("/","\\");
                                     localImgdir = co.temp_dir+"\\"+filepath;
-                                    FileInfo fff = new FileInfo(localImgdir);
+                                    FileInfo imginfo = new FileInfo(localImgdir);
                                     IndiFileInfo file = new IndiFileInfo();
-                                    file.LocalFilePath = fff.FullName;
-                                    file.Unid = a1.Split('/')[1];
-                                    file.FileName = a1.Split('/')[1];
+                                    file.LocalFilePath = imginfo.FullName;
+                                    file.Unid = pic.Split('/')[1];
+                                    file.FileName = pic.Split('/')[1];
                                     file.ReadUrl = co.EditorReadUrl;
                                     file.UploadUrl = co.EditorUploadUrl;
-                                    file.Size = (int) fff.Length;
+                                    file.Size = (int) imginfo.Length;
                                     file.Type = Path.GetExtension(localImgdir);
                                     file.MainDocUnid = co.editoroperation["EditorMainDocUNID"];
                                     file.base_host = co.base_host;
@@ -120,7 +120,7 @@ namespace SelreTo
                                     file.UpdateInfo = "";
                                     file.Ext = "";
                                     file.OpenStat = IndiFileInfo.mc_FILEOPENSTATE_NEW;
-                                    file.resource = a1;
+                                    file.resource = pic;
                                     file.AllowOnlineEdit = true;
                                     file.NeedUpdate = true;
                                     CreateReadEditorDocUnidUrl(ref file,co);
@@ -130,13 +130,13 @@ namespace SelreTo
                             }
                         }
                         else{
-                            string dt = JsonHepler.StrinToJson(base64Encode(co.HTML),"HTML");
-                            byte[] a = System.Text.Encoding.Default.GetBytes(co.Callback+"("+dt+")");
-                            dt = System.Text.Encoding.Default.GetString(a,0,a.Length);
+                            string json = JsonHepler.StrinToJson(base64Encode(co.HTML),"HTML");
+                            byte[] bytes = System.Text.Encoding.Default.GetBytes(co.Callback+"("+json+")");
+                            json = System.Text.Encoding.Default.GetString(bytes,0,bytes.Length);
                             if (co.sslsession != null)
-                                co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
+                                co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(json));
                             else if (co.httpsession != null)
-                                co.httpsession.SendResponseAsync(co.Response.MakeGetResponse(dt));
+                                co.httpsession.SendResponseAsync(co.Response.MakeGetResponse(json));
                         }
                     }
                     else{

@@ -200,9 +200,9 @@ namespace SelreTo
             var ff = new FtpFile();
             ff.SourceFileName = file.Name;
             var filebytes = file.Length;
-            var md = filebytes / 1024 / 1024;
+            var filesizemb = filebytes / 1024 / 1024;
 
-            ff.FileSize = md;
+            ff.FileSize = filesizemb;
             ff.FileSizeByte = filebytes;
             ff.FileStream = file.OpenRead();
             ff.Completed = false;

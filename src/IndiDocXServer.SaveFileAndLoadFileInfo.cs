@@ -194,11 +194,11 @@ namespace SelreTo
                 if (!String.IsNullOrEmpty(fileinfo))
                 {
                     string FileInfoXML = string.Empty;
-                    string[] ph = fileinfo.Split(new string[] { "!>" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (ph[0].Length == 3)
-                        FileInfoXML = ph[1].Remove(ph[1].Length - 4);
+                    string[] parts = fileinfo.Split(new string[] { "!>" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts[0].Length == 3)
+                        FileInfoXML = parts[1].Remove(parts[1].Length - 4);
                     else
-                        FileInfoXML = ph[1].Remove(ph[1].Length - 5);//可能有不一样长度，取决于附件文档的maindocunid是几位
+                        FileInfoXML = parts[1].Remove(parts[1].Length - 5);//可能有不一样长度，取决于附件文档的maindocunid是几位
                     FileInfoXML = "<?xml version=\"1.0\" encoding=\"gb2312\" ?><root>" + FileInfoXML + "</root>";
                     FileInfoXML = FileInfoXML.Replace("<file_name>", "<file_name><![CDATA[");
                     FileInfoXML = FileInfoXML.Replace("</file_name>", "]]></file_name>");
@@ -311,30 +311,30 @@ namespace SelreTo
                     try
                     {
                         bool doAdd = true;
-                        foreach (IndiFileInfo item2 in co._files)
+                        foreach (IndiFileInfo existing in co._files)
                         {
-                            if (item2.Unid.Equals(mFileInfo.Unid))
+                            if (existing.Unid.Equals(mFileInfo.Unid))
                             {
                                 if (!string.IsNullOrEmpty(mFileInfo.DocUnid) && mFileInfo.DocUnid.IndexOf(@"XXXXXXXXXXXXX") < 0 && mFileInfo.DocUnid.Length < 15)
                                 {
-                                    item2.OldUnid = item2.Unid;
-                                    item2.Unid = mFileInfo.DocUnid;
+                                    existing.OldUnid = existing.Unid;
+                                    existing.Unid = mFileInfo.DocUnid;
                                 }
 
-                                item2.TaodaInfo = mFileInfo.TaodaInfo;
-                                item2.IsGaizhang = mFileInfo.IsGaizhang;
+                                existing.TaodaInfo = mFileInfo.TaodaInfo;
+                                existing.IsGaizhang = mFileInfo.IsGaizhang;
 
                                 doAdd = false;
                                 break;
                             }
                             else
                             {
-                                if (!string.IsNullOrEmpty(item2.OldUnid))
+                                if (!string.IsNullOrEmpty(existing.OldUnid))
                                 {
-                                    if (item2.OldUnid.Equals(mFileInfo.Unid))
+                                    if (existing.OldUnid.Equals(mFileInfo.Unid))
                                     {
-                                        item2.TaodaInfo = mFileInfo.TaodaInfo;
-                                        item2.IsGaizhang = mFileInfo.IsGaizhang;
+                                        existing.TaodaInfo = mFileInfo.TaodaInfo;
+                                        existing.IsGaizhang = mFileInfo.IsGaizhang;
                                         doAdd = false;
                                         break;
                                     }

@@ -930,7 +930,7 @@ namespace SelreTo
             }
 
             //Get file size
-            Int64 size = GetFileSize(strRemoteFileName); ;
+            Int64 size = GetFileSize(strRemoteFileName);
 
             SetTransferType(TransferType.Binary);
 

@@ -452,9 +452,8 @@ namespace SelreTo
                     sw.WriteLine("时间: " + dt.ToString("HH:mm:ss.ffffzzz") + "  操作为: " + strTimeDescription);
                     sw.Close();
                 }
-                catch (Exception e2)
+                catch (Exception)
                 {
-                    string errorMsg = e2.Message.ToString();
                 }
             }
         }
@@ -480,9 +479,8 @@ namespace SelreTo
                 sw.WriteLine("时间: " + dt.ToString("HH:mm:ss.ffffzzz") + "  操作为: " + strTimeDescription);
                 sw.Close();
             }
-            catch (Exception e2)
+            catch (Exception)
             {
-                string errorMsg = e2.Message.ToString();
             }
         }
 
@@ -528,7 +526,7 @@ namespace SelreTo
                 {
                     fpath1 = co.temp_dir + "\\" + fi2.FileName;
 
-                    fileurl1 = string.IsNullOrEmpty(fi2.FileServerUrl) ? co.base_host + "/" + co.DbPath + "/0/" + fi2.DocUnid + "/$file/" + fi2.Unid + fi2.Type : fi2.FileServerUrl; ;
+                    fileurl1 = string.IsNullOrEmpty(fi2.FileServerUrl) ? co.base_host + "/" + co.DbPath + "/0/" + fi2.DocUnid + "/$file/" + fi2.Unid + fi2.Type : fi2.FileServerUrl;
                 }
                 else
                 {

@@ -180,20 +180,20 @@ namespace SelreTo
                     string temp = JsonHepler.String2Json(Querystring + "<doc_unid>" + DocUnid + "</doc_unid>");
                     co.callbackquerystrings += temp + "|";
 
-                    this.m_CreateTimeLogTxt("读取docunid减一之前=" + co.uploadfilecount.ToString()); ;
+                    this.m_CreateTimeLogTxt("读取docunid减一之前=" + co.uploadfilecount.ToString());
                     co.uploadfilecount -= 1;
 
-                    this.m_CreateTimeLogTxt("读取docunid=" + co.uploadfilecount.ToString()); ;
+                    this.m_CreateTimeLogTxt("读取docunid=" + co.uploadfilecount.ToString());
 
                     if (co.uploadfilecount <= 0)
                     {
                         var callbackquerystrings = JsonHepler.StrinToJson(co.callbackquerystrings, "querystring");
-                        byte[] sarr = System.Text.Encoding.Default.GetBytes(Callback + "(" + callbackquerystrings + ")");
-                        callbackquerystrings = System.Text.Encoding.Default.GetString(sarr, 0, sarr.Length);
+                        byte[] bytes = System.Text.Encoding.Default.GetBytes(Callback + "(" + callbackquerystrings + ")");
+                        callbackquerystrings = System.Text.Encoding.Default.GetString(bytes, 0, bytes.Length);
 
                         if (co.sslsession != null) co.sslsession.SendResponseAsync(co.Response.MakeGetResponse(callbackquerystrings));
                         else if (co.httpsession != null) co.httpsession.SendResponseAsync(co.Response.MakeGetResponse(callbackquerystrings));
-                        this.m_CreateTimeLogTxt("callbackquerystrings=" + co.callbackquerystrings); ;
+                        this.m_CreateTimeLogTxt("callbackquerystrings=" + co.callbackquerystrings);
                     }
 
 
@@ -203,29 +203,29 @@ namespace SelreTo
                     //<sheet>附件预览
                     if (!string.IsNullOrEmpty(co.strPreViewUrl))
                     {
-                        this.m_CreateTimeLogTxt("准备调用附件预转换请求"); ;
-                        System.Net.HttpWebRequest WQs;
+                        this.m_CreateTimeLogTxt("准备调用附件预转换请求");
+                        System.Net.HttpWebRequest previewrequest;
                         string url = !string.IsNullOrEmpty(FileServerUrl) ? FileServerUrl : co.base_host + "/" + co.DbPath + "/(vwIndiDocs_Attach)/" + DocUnid + "/$file/" + Unid + Type;
-                        WQs = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(co.strPreViewUrl + url);
-                        WQs.CookieContainer = new System.Net.CookieContainer();
+                        previewrequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(co.strPreViewUrl + url);
+                        previewrequest.CookieContainer = new System.Net.CookieContainer();
                         string[] cookSplit = Cookie.Split(';');
                         foreach (string cookie in cookSplit)
                         {
                             string[] cookArray = cookie.Split('=');
-                            string cook_value = cookArray[1].Trim().ToString();
+                            string cook_value = cookArray[1].Trim();
                             if (cookArray.Length > 2) cook_value = cookie.Substring(cookArray[0].Length + 1, cookie.Length - cookArray[0].Length - 1).Trim();
-                            string corkvaleo = cook_value;
+                            string cookievalue = cook_value;
 
-                            if (corkvaleo.IndexOf(",") != -1)
+                            if (cookievalue.IndexOf(",") != -1)
                             {
-                                corkvaleo = "\"" + corkvaleo + "\"";
+                                cookievalue = "\"" + cookievalue + "\"";
                             }
-                            WQs.CookieContainer.Add(new Uri(co.strPreViewUrl + url), new System.Net.Cookie(cookArray[0].Trim().ToString(), corkvaleo)); //新建cooki,添加信息
+                            previewrequest.CookieContainer.Add(new Uri(co.strPreViewUrl + url), new System.Net.Cookie(cookArray[0].Trim(), cookievalue)); //新建cooki,添加信息
                         }
 
-                        WQs.Method = "get";
+                        previewrequest.Method = "get";
                         // 异步请求
-                        WQs.BeginGetResponse(new AsyncCallback(ReadHttpResponseCallback), WQs);
+                        previewrequest.BeginGetResponse(new AsyncCallback(ReadHttpResponseCallback), previewrequest);
 
                     }
                     //</sheet>
@@ -234,7 +234,7 @@ namespace SelreTo
             }
             catch (Exception ex)
             {
-                this.m_CreateTimeLogTxt("读取docunid报错=" + ex.Message + ex.Source + ex.StackTrace); ;
+                this.m_CreateTimeLogTxt("读取docunid报错=" + ex.Message + ex.Source + ex.StackTrace);
                 Uploading = false;
                 NeedUpdate = true;
             }
@@ -760,12 +760,7 @@ namespace SelreTo
 
         public static System.Windows.Forms.IWin32Window GetWindowHandle()
         {
-            IntPtr hwnd;
-            hwnd = default(IntPtr);
-
-            hwnd = GetForegroundWindow();
-
-            return new WindowWrapper(hwnd);
+            return new WindowWrapper(GetForegroundWindow());
         }
         public void closeuploadProcess()
         {
@@ -794,9 +789,8 @@ namespace SelreTo
                 objStreamWriter.WriteLine(@"时间: " + dtmNow.ToString("HH:mm:ss.ffffzzz") + @"  操作为: " + strTimeDescription);
                 objStreamWriter.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string webaerewarw = ex.Message.ToString();
             }
         }
 

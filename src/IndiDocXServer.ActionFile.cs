@@ -375,10 +375,10 @@ namespace SelreTo
             if (dlc.co != null && dlc.co._downloadfiles.Count > 0)
             {
                 m_CreateTimeLogTxt("附件下载完成，开始处理附件", true);
-                string mmswordpath = "";
+                string originalsavepath = "";
                 if (!string.IsNullOrEmpty(dlc.co.savepath))
                 {
-                    mmswordpath = dlc.co.savepath;
+                    originalsavepath = dlc.co.savepath;
                     if (System.IO.File.Exists(dlc.co.savepath) && dlc.co._downloadfiles.Count > 1)
                     {
                         dlc.co.savepathtemplate = dlc.co._downloadfiles[1].SavePath;
@@ -406,7 +406,7 @@ namespace SelreTo
                 }
                 if (dlc.co.ActionType == 4)
                 {
-                    dlc.co.savepath = mmswordpath;
+                    dlc.co.savepath = originalsavepath;
                 }
                 if (System.IO.File.Exists(dlc.co.savepath))
                     ExecuteOpenFile(dlc.co, dlc.co.ActionType);

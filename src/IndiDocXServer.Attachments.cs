@@ -405,9 +405,7 @@ namespace SelreTo
         {
             try
             {
-                byte[] encData_byte = new byte[data.Length];
-
-                encData_byte = Encoding.UTF8.GetBytes(data);
+                byte[] encData_byte = Encoding.UTF8.GetBytes(data);
 
                 string encodedData = Convert.ToBase64String(encData_byte);
 

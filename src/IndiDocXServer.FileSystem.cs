@@ -220,8 +220,8 @@ namespace SelreTo
             {
                 return null;
             }
-            string tempstr= DateTime.Now.ToFileTime().ToString()+".png";
-            string Path = co.temp_dir + "\\" + tempstr;
+            string pngname= DateTime.Now.ToFileTime().ToString()+".png";
+            string pngpath = co.temp_dir + "\\" + pngname;
             try {
 
 
@@ -235,7 +235,7 @@ namespace SelreTo
                 Bitmap bmp = new Bitmap(ms);
 
                 // 文件另存为新的图片
-                bmp.Save(Path, System.Drawing.Imaging.ImageFormat.Png);
+                bmp.Save(pngpath, System.Drawing.Imaging.ImageFormat.Png);
 
                 // 关闭流，释放资源
                 ms.Close();
@@ -245,7 +245,7 @@ namespace SelreTo
                 //图片没有写成时不返回路径
                 return null;
             }
-            return Path;
+            return pngpath;
         }
 
     }

@@ -11,26 +11,26 @@ namespace SelreTo
         /// </summary>
         public static bool IsRegistryExist(RegistryKey root, string subkey, string name)
         {
-            bool exit = false;
-            RegistryKey research = root.OpenSubKey(subkey, true);
+            bool exists = false;
+            RegistryKey key = root.OpenSubKey(subkey, true);
             string[] ls;
-            if (research != null)
+            if (key != null)
             {
-                ls = research.GetValueNames();
+                ls = key.GetValueNames();
                 foreach (string item in ls)
                 {
                     if (item == name)
                     {
-                        exit = true;
-                        return exit;
+                        exists = true;
+                        return exists;
                     }
                 }
             }
             else
             {
-                exit = false;
+                exists = false;
             }
-            return exit;
+            return exists;
         }
 
         /// <summary>

@@ -257,8 +257,7 @@ namespace SelreTo
         {
             try
             {
-                byte[] encbuff = new byte[data.Length];
-                encbuff = System.Text.Encoding.UTF8.GetBytes(data);
+                byte[] encbuff = System.Text.Encoding.UTF8.GetBytes(data);
                 string base64Str = Convert.ToBase64String(encbuff);
                 return base64Str;
             }

@@ -197,11 +197,10 @@ namespace SelreTo
             {
                 try
                 {
-                    Action<ulong> uploadCallback1 = ActionUpdate;
                     using (FileStream fs = File.OpenRead(localPath))
                     {
                         this.Connect();
-                        sftp.UploadFile(fs, remotePath, uploadCallback1);
+                        sftp.UploadFile(fs, remotePath, ActionUpdate);
                         this.Disconnect();
                     }
                 }

@@ -770,8 +770,8 @@ namespace SelreTo
         {
             if (strLocalFileName.StartsWith("-r"))
             {
-                string[] sfs = strLocalFileName.Split(new char[] { ' ' });
-                strRemoteFileName = strLocalFileName = sfs[sfs.Length - 1];
+                string[] fields = strLocalFileName.Split(new char[] { ' ' });
+                strRemoteFileName = strLocalFileName = fields[fields.Length - 1];
                 if (!bConnected)
                 {
                     Connect();
@@ -947,7 +947,7 @@ namespace SelreTo
             double receivedBytes = 0;
             double percent = 0;
             double exactpercent = 0;
-            double lastpercent = 0;//percent
+            double lastpercent = 0;
             double lengthmb = size / 1024 / 1024;
             double totalMb = Math.Round(lengthmb, 3);
             double speed = 0;//speed

@@ -141,11 +141,11 @@ namespace SelreTo
             base.RemoveAt(index);
 
         }
-        public ControlObject getFileByFileName(string id)
+        public ControlObject getByHandle(string handle)
         {
             foreach (ControlObject item in this)
             {
-                if (item.Handle.ToString().Equals(id))
+                if (item.Handle.ToString().Equals(handle))
                 {
                     return item;
                 }

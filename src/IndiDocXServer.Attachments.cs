@@ -81,7 +81,7 @@ namespace SelreTo
                 if (string.IsNullOrEmpty(param["grcuploadurl"]))
                     UpdateUrl = co.base_host + "/SelreTo.exe";
                 else
-                    UpdateUrl = co.base_host + param["GRCReadUrl"].Replace("frmIndiDocs", "SelreTo.exe");
+                    UpdateUrl = co.base_host + co.GRCReadUrl.Replace("frmIndiDocs", "SelreTo.exe");
                 ini = new INIClass(iniPath);
                 string sUpdateUrl = UpdateUrl.Replace("SelreTo.exe", "update/{0}");
                 ini.IniWriteValue("Update", "UpdateUrl", sUpdateUrl);
@@ -309,7 +309,11 @@ namespace SelreTo
                                     {
                                         fs = File.Open(path, FileMode.Open);
                                         if (File.Exists(curco.temp_dir + "\\" + info.Name))
+                                        {
+                                            //先关闭所选文件的流，再检查缓存中的同名文件
+                                            fs.Close();
                                             fs = File.Open(curco.temp_dir + "\\" + info.Name, FileMode.Open);
+                                        }
                                     }
                                     catch
                                     {
@@ -328,7 +332,7 @@ namespace SelreTo
                                     AddToFilelist(info.Name, info.FullName, catnum, true,ref curco);
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
                                 if (fs != null)
                                 {
@@ -336,6 +340,9 @@ namespace SelreTo
                                     fs = null;
                                 }
                                 CanUpload = true;
+                                //检查或添加出错的文件按无法打开提示，不作为上传路径返回
+                                getError(ex);
+                                fileerror.Add(info.Name);
                             }
                         }
                         if (noupfilefilelist.Count != 0)

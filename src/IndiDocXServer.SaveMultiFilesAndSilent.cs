@@ -45,6 +45,8 @@ namespace SelreTo
                             if (!string.IsNullOrEmpty(file))
                             {
                                 filename = file;
+                                //每个文件用自己的链接，没有链接时不沿用上一个文件的
+                                fileurl = string.Empty;
                                 bool issave = true;
                                 if (file.IndexOf("^") > 0)
                                 {
@@ -141,8 +143,9 @@ namespace SelreTo
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                getError(ex);
             }
         }
         static void CreateZipFile(List<string> filenames, string zipFilePath)

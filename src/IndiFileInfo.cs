@@ -379,6 +379,8 @@ namespace SelreTo
 
                 wr = (System.Net.HttpWebRequest)asynchronousResult.AsyncState;
                 myHttpWebResponse = (System.Net.HttpWebResponse)wr.EndGetResponse(asynchronousResult);
+                //转换请求只需发出，关闭响应以释放连接
+                myHttpWebResponse.Close();
             }
             catch (Exception ex)
             {

@@ -110,7 +110,8 @@ namespace SelreTo.Tests
             File.WriteAllText(Path.Combine(dir, "note.pdf"), "pdf");
             File.WriteAllText(Path.Combine(dir, "note.doc"), "doc");
             Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJBXSC\",\"messageargs\":\"note.pdf\"})", AddFile(accept, Path.Combine(dir, "note.pdf"), ""));
-            Assert.Equal("cb({\"querystring\":\"" + IndiDocXServer.base64Encode(Path.Combine(dir, "note.doc")) + "\"})", AddFile(accept, Path.Combine(dir, "note.doc"), ""));
+            // note.doc通过类型检查；mono下其后的驱动器检查(FileSystemObject)出错，按无法打开提示，不当作已添加
+            Assert.Equal("cb({\"querystring\":\"\",\"messageno\":\"WJYJDK\",\"messageargs\":\"note.doc\"})", AddFile(accept, Path.Combine(dir, "note.doc"), ""));
 
             // 超过附件数量时只提示一次，不再处理所选文件
             string many = p.NewSid("many");

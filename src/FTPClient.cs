@@ -259,6 +259,9 @@ namespace SelreTo
             }
             catch (Exception ex)
             {
+                //无法接收回复时任务失败
+                UploadFile.ErrorMsg = ex.Message;
+                UploadFile.FileState = -1;
             }
         }
 
@@ -788,9 +791,9 @@ namespace SelreTo
                     throw new IOException("Invalid local file name: " + strLocalFileName);
                 }
 
-                if (!File.Exists(strLocalFileName))
+                if (!File.Exists(strFolder + @"//" + strLocalFileName))
                 {
-                    Stream st = File.Create(strLocalFileName);
+                    Stream st = File.Create(strFolder + @"//" + strLocalFileName);
                     st.Close();
                 }
 
@@ -804,6 +807,8 @@ namespace SelreTo
                 if (!(iReplyCode == 150 || iReplyCode == 125 || iReplyCode == 226 ||
                     iReplyCode == 250))
                 {
+                    output.Close();
+                    socketData.Dispose();
                     throw new IOException(strReply.Substring(4));
                 };
 
@@ -897,7 +902,13 @@ namespace SelreTo
                     if (!DataSocket.ReceiveAsync(e)) ThreadPool.QueueUserWorkItem(s => download_args_Completed(DataSocket, e));
                 }
             }
-
+            else
+            {
+                //数据连接在收完之前结束
+                LocalStream.Close();
+                UploadFile.Downloading = false;
+                DataSocket.Close();
+            }
 
         }
 
@@ -941,6 +952,7 @@ namespace SelreTo
             if (!(iReplyCode == 150 || iReplyCode == 125 || iReplyCode == 226 ||
                 iReplyCode == 250))
             {
+                socketData.Dispose();
                 throw new IOException(strReply.Substring(4));
             };
 
@@ -1025,6 +1037,8 @@ namespace SelreTo
             if (!(iReplyCode == 150 || iReplyCode == 125 || iReplyCode == 226 ||
                 iReplyCode == 250))
             {
+                output.Close();
+                socketData.Dispose();
                 throw new IOException(strReply.Substring(4));
             }
 
@@ -1078,7 +1092,8 @@ namespace SelreTo
             {
                 mytimer.Dispose();
                 mytimer = null;
-                uploadStream.Close();
+                if (uploadStream != null)
+                    uploadStream.Close();
 
                 CancelCommand();
 
@@ -1129,7 +1144,7 @@ namespace SelreTo
 
         private void PutFileAsyAppe(string strFileName)
         {
-            uploadStream = new FileStream(strFileName, FileMode.Open);
+            uploadStream = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
             length = UploadFile.FileSizeByte;
             uploadStream.Position = RemoteFileSize;
             uploaded = RemoteFileSize;
@@ -1169,7 +1184,7 @@ namespace SelreTo
         //Upload file asynchronous
         private void PutFileAsy(string strFileName)
         {
-            uploadStream = new FileStream(strFileName, FileMode.Open);
+            uploadStream = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
 
             iBytes = 0;
             uploaded = 0;
@@ -1306,10 +1321,11 @@ namespace SelreTo
             SendCommand("STOR " + System.IO.Path.GetFileName(fileId));
             if (!(iReplyCode == 125 || iReplyCode == 150))
             {
+                socketData.Dispose();
                 throw new IOException(strReply.Substring(4));
             }
 
-            FileStream input = new FileStream(strFileName, FileMode.Open);
+            FileStream input = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
             int bytes = 0;
 
             double uploaded = 0;
@@ -1379,7 +1395,7 @@ namespace SelreTo
                 Connect();
             }
             SocketClient socketData = CreateDataSocket();
-            FileStream input = new FileStream(strFileName, FileMode.Open);
+            FileStream input = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
             uploadAgrs.totalBytes = input.Length;
 
             int bytes;
@@ -1399,6 +1415,8 @@ namespace SelreTo
             uploadAgrs.currentSize = 1;
             if (iReplyCode != 125 && iReplyCode != 150)
             {
+                input.Close();
+                socketData.Dispose();
                 throw new IOException(strReply.Substring(4));
             }
 
@@ -1427,7 +1445,8 @@ namespace SelreTo
                     return 1;
                 }
 
-                if (uploadAgrs.isSuspend)
+                //暂停时等到继续或取消
+                while (uploadAgrs.isSuspend && !uploadAgrs.isCancel)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }
@@ -1667,6 +1686,15 @@ namespace SelreTo
 
         private void datasocket_Completed(object sender, SocketAsyncEventArgs e)
         {
+            //数据连接失败时不再发送传输命令
+            if (e.SocketError != SocketError.Success)
+            {
+                CancelCommand();
+                MainSocket.Close();
+                UploadFile.ErrorMsg = "Conn:无法连接到服务器，请检查网络或联系管理员！";
+                UploadFile.FileState = -1;
+                return;
+            }
             ProceedNextCommand();
         }
 

@@ -58,7 +58,9 @@ namespace SelreTo
                     }
                     catch (Exception ex)
                     {
-
+                        //无法打开或读取的文件按已打开提示
+                        getError(ex);
+                        relist.Add(Path.GetFileName(fileName));
                     }
                 }
                 if (relist.Count != 0)
@@ -85,6 +87,9 @@ namespace SelreTo
         }
         public static void RemoveAllFiles()
         {
+            //清空前关闭未上传文件的读取流
+            foreach (FtpFile file in filelist)
+                if (file.FileStream != null) file.FileStream.Close();
             filelist.Clear();
         }
         public static void closeFTPProcess(ControlObject co, string messageno, string messageargs)
@@ -158,6 +163,9 @@ namespace SelreTo
             }
             catch (Exception ex)
             {
+                //找不到要下载的文件时也答复页面
+                getError(ex);
+                closeSeletProcess(co, "", "");
                 return false;
             }
 

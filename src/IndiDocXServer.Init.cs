@@ -142,7 +142,7 @@ namespace SelreTo
             }
             catch (Exception ex)
             {
-
+                getError(ex);
             }
         }
 

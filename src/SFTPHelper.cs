@@ -84,6 +84,8 @@ namespace SelreTo
                 }
                 catch (Exception ex)
                 {
+                    //上传中途失败时也断开连接
+                    this.Disconnect();
                     throw new Exception(string.Format("SFTP文件上传失败，原因：{0}", ex.Message));
                 }
             }
@@ -103,6 +105,8 @@ namespace SelreTo
                 }
                 catch (Exception ex)
                 {
+                    //上传中途失败时也断开连接
+                    this.Disconnect();
                     throw new Exception(string.Format("SFTP文件上传失败，原因：{0}", ex.Message));
                 }
             }
@@ -199,13 +203,16 @@ namespace SelreTo
                 {
                     using (FileStream fs = File.OpenRead(localPath))
                     {
+                        //进度按本文件长度计算，调用方给了回调时用调用方的
+                        InitFile(fs);
                         this.Connect();
-                        sftp.UploadFile(fs, remotePath, ActionUpdate);
+                        sftp.UploadFile(fs, remotePath, uploadCallback ?? ActionUpdate);
                         this.Disconnect();
                     }
                 }
                 catch (Exception ex)
                 {
+                    this.Disconnect();
                     throw new Exception(string.Format("SFTP文件上传失败，原因：{0}", ex.Message));
                 }
             }
@@ -327,7 +334,7 @@ namespace SelreTo
                 {
                     IEnumerable<SftpFile> files = null;
                     this.Connect();
-                    files = sftp.ListDirectory("/test");
+                    files = sftp.ListDirectory(Dir);
                     this.Disconnect();
                     return files;
                 }

@@ -64,13 +64,11 @@ namespace SelreTo
 
                         FileInfo fi = new FileInfo(htmlpath);
                         long size = fi.Length;
-                        FileStream htmlstream = new FileStream(htmlpath,FileMode.Open);
                         byte[] contents = new byte[size];
-                        htmlstream.Read(contents,0,(int) size);
+                        using (FileStream htmlstream = new FileStream(htmlpath,FileMode.Open))
+                            htmlstream.Read(contents,0,(int) size);
                         String result = Encoding.Default.GetString(contents,0,(int) size);
                         co.HTML = System.Web.HttpUtility.UrlDecode(result.Replace("+","%2B"));
-                        htmlstream.Close();
-                        htmlstream.Dispose();
                         if (uplaodpic) {
                             picpath = GetPicPath(result);
                             if (co._files == null)
@@ -140,8 +138,10 @@ namespace SelreTo
                         }
                     }
                     else{
-                        fs.Close();
+                        //word未能启动(CreateWordObject已提示)，fs已关闭；答复页面
+                        fs?.Close();
                         fs = null;
+                        closeSeletProcess(co, "", "");
                     }
                 }
             }
@@ -150,6 +150,8 @@ namespace SelreTo
                 //打开文档或设置视图出错时关闭word进程，0 = wdDoNotSaveChanges
                 if (winword != null)
                     winword.Quit(0);
+                //转换失败时也答复页面
+                closeSeletProcess(co, "", "");
             }
         }
     }

@@ -130,6 +130,7 @@ namespace SelreTo
                         if (!string.IsNullOrEmpty(fieldvaluestr))
                         {
                             result = fieldvaluestr.Split("=".ToCharArray());
+                            fieldvalue = "";
                             //这是对值非空的处理
                             if (result.Length > 1)
                                 fieldvalue = fieldvaluestr.Replace(result[0] + "=", "");
@@ -171,6 +172,7 @@ namespace SelreTo
                         if (!string.IsNullOrEmpty(fieldvaluestr))
                         {
                             result = fieldvaluestr.Split("=".ToCharArray());
+                            fieldvalue = "";
                             //这是对值非空的处理
                             if (result.Length > 1)
                                 fieldvalue = fieldvaluestr.Replace(result[0] + "=", "");
@@ -228,17 +230,13 @@ namespace SelreTo
                 // Base64 先转换为 Byte字节
                 byte[] bytes = Convert.FromBase64String(base64);
 
-                // 再转换为 MemoryStream 可以使用图片文件操作
-                MemoryStream ms = new MemoryStream(bytes);
-
-                // IO文件操作
-                Bitmap bmp = new Bitmap(ms);
-
-                // 文件另存为新的图片
-                bmp.Save(pngpath, System.Drawing.Imaging.ImageFormat.Png);
-
-                // 关闭流，释放资源
-                ms.Close();
+                // 再转换为 MemoryStream 可以使用图片文件操作；IO文件操作，结束时释放图片并关闭流
+                using (MemoryStream ms = new MemoryStream(bytes))
+                using (Bitmap bmp = new Bitmap(ms))
+                {
+                    // 文件另存为新的图片
+                    bmp.Save(pngpath, System.Drawing.Imaging.ImageFormat.Png);
+                }
         }
             catch (Exception ex)
             {

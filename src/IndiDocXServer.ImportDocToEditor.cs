@@ -51,6 +51,8 @@ namespace SelreTo
                         wordApp.Quit();
                         ConvertAndUpdate(co.savepath, true, co);
                     }
+                    else
+                        closeSeletProcess(co, "", "");
                 }
             }
             catch (Exception exception)

@@ -31,13 +31,18 @@ namespace SelreTo
                 objDoc.close(0);
                 objWord.Quit(0);
             }
-            catch
+            catch (Exception ex)
             {
+                //读取失败时不返回部分书签
+                getError(ex);
+                str = "";
                 if (objDoc != null)
                 {
                     objDoc.close(0);
                 }
-                objWord.Quit(0);
+                //word未能启动时CreateWordObject已提示
+                if (objWord != null)
+                    objWord.Quit(0);
             }
             return str;
         }
@@ -47,14 +52,13 @@ namespace SelreTo
             try
             {
                 byte[] arr = Convert.FromBase64String(strbase64);
-                MemoryStream ms = new MemoryStream(arr);
-                System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(ms);
-                bmp.Save(filepath, System.Drawing.Imaging.ImageFormat.Png);
-                ms.Close();
+                using (MemoryStream ms = new MemoryStream(arr))
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(ms))
+                    bmp.Save(filepath, System.Drawing.Imaging.ImageFormat.Png);
             }
             catch (Exception ex)
             {
-
+                getError(ex);
             }
         }
 

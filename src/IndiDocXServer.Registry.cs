@@ -22,9 +22,11 @@ namespace SelreTo
                     if (item == name)
                     {
                         exists = true;
+                        key.Close();
                         return exists;
                     }
                 }
+                key.Close();
             }
             else
             {
@@ -64,6 +66,7 @@ namespace SelreTo
                     {
                         trxkey.SetValue("LoadBehavior", "0", RegistryValueKind.DWord);
                     }
+                    trxkey.Close();
                 }
             }
             catch
